@@ -1,0 +1,52 @@
+namespace WeldaNor.Services.Purchase;
+
+
+/// <summary>
+/// Value equality covers every field, RowVersion included, so any copy made with a with expression
+/// differs once a field changes. Only broker, weighment, variety and moisture may be null.
+/// </summary>
+public sealed record PurchaseBill(
+    long Id,
+    string BillNo,
+    string BillDate,
+    string Status,
+    long SupplierId,
+    string SupplierName,
+    string SupplierVillage,
+    string SupplierPhone,
+    long? BrokerId,
+    string BrokerName,
+    long? WeighmentId,
+    string SlipNo,
+    string GateInNo,
+    string VehicleNumber,
+    long GodownId,
+    string GodownName,
+    long ItemId,
+    string ItemName,
+    long? VarietyId,
+    string VarietyName,
+    int Bags,
+    long GrossG,
+    long BagTareG,
+    long BagDeductionG,
+    int? MoistureBp,
+    int StdMoistureBp,
+    long MoistureFactorG,
+    long MoistureDeductionG,
+    string TharuguBasis,
+    long TharuguG,
+    long TharuguDeductionG,
+    long OtherDeductionG,
+    long NetG,
+    long RateP,
+    long AmountP,
+    long HamaliPerBagP,
+    long HamaliP,
+    long OtherChargesP,
+    string OtherChargesNote,
+    long RoundOffP,
+    long PayableP,
+    string Remarks,
+    string CancelReason,
+    long RowVersion);
