@@ -20,14 +20,14 @@ public sealed class AuditService
     /// the change. Null old or new values are stored as SQL NULL, not JSON "null".
     /// </summary>
     public Task WriteAsync(UnitOfWork uow, long? userId, string table, long? recordId, string action,
-        object? oldValues = null, object? newValues = null, string? reason = null) =>
+        object? before = null, object? after = null, string? reason = null) =>
         uow.Connection.ExecuteAsync(new CommandDefinition(
             """
             INSERT INTO audit_log (at_utc, user_id, table_name, record_id, action, old_json, new_json, reason)
             VALUES (@at, @userId, @table, @recordId, @action, @old, @new, @reason)
             """,
             new { at = DbFormat.Utc(_clock.UtcNow), userId, table, recordId, action = action,
-                  old = oldValues is null ? null : JsonSerializer.Serialize(oldValues, Json),
-                  @new = newValues is null ? null : JsonSerializer.Serialize(newValues, Json), reason },
+                  old = before is null ? null : JsonSerializer.Serialize(before, Json),
+                  @new = after is null ? null : JsonSerializer.Serialize(after, Json), reason },
             uow.Transaction));
 }

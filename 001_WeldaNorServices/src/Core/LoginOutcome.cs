@@ -6,7 +6,7 @@ public enum LoginOutcome
     Success,
     InvalidCredentials,
     Locked,
-    Inactive,
+    Disabled,
 
     /// <summary>Authenticated but holds no branches in the chosen company.</summary>
     NoBranchAccess,

@@ -9,6 +9,6 @@ public sealed record LicenseState(LicenseStatus Status, LicensePayload? License,
     /// <summary>True when transactions may be added.</summary>
     public bool AllowsTransactions => Status == LicenseStatus.Valid;
 
-    /// <summary>True when the user may still log in, possibly read-only.</summary>
-    public bool AllowsLogin => Status is LicenseStatus.Valid or LicenseStatus.ReadOnlyExpiredDemo or LicenseStatus.ReadOnlyExpired;
+    /// <summary>True when the user may still log in, read-only when expired or payment-locked.</summary>
+    public bool AllowsLogin => Status is LicenseStatus.Valid or LicenseStatus.Expired or LicenseStatus.PaymentLocked;
 }

@@ -3,15 +3,23 @@ namespace WeldaNor.Services.Licensing;
 /// <summary>The outcome of checking the stored licence against this machine.</summary>
 public enum LicenseStatus
 {
+    /// <summary>
+    /// Only Valid is a usable state; every other member names a reason the license fails.
+    /// </summary>
     Valid,
-    Missing,
+    NotActivated,
     Invalid,
     WrongProduct,
-    MachineMismatch,
+    HardwareMismatch,
+    ClockTampered,
     Expired,
+    PaymentLocked,
     /// <summary>
-    /// Both read-only statuses still allow login but never transactions.
+    /// Earlier names (of NotActivated, HardwareMismatch and the read-only Expired/PaymentLocked);
+    /// LicenseService no longer produces them.
     /// </summary>
+    Missing,
+    MachineMismatch,
     ReadOnlyExpiredDemo,
     ReadOnlyExpired,
 }

@@ -379,7 +379,7 @@ public sealed class RpcDispatcher
             var session = _sessions.Get(r.Token);
             if (session is null && !Anonymous.Contains(key))
             {
-                return new RpcResponse(false, Error: "Session ended.", Logout: true);
+                return new RpcResponse(false, Error: "Session ended.", SessionExpired: true);
             }
 
             var parameters = method.GetParameters();
@@ -394,7 +394,7 @@ public sealed class RpcDispatcher
             // The login screen renders the company logo before anybody is signed in.
             if (key == "FileStoreService.ReadAsync" && session is null && !Path.GetFileName((string?)args[0] ?? "").StartsWith("logo_", StringComparison.OrdinalIgnoreCase))
             {
-                return new RpcResponse(false, Error: "Session ended.", Logout: true);
+                return new RpcResponse(false, Error: "Session ended.", SessionExpired: true);
             }
 
             if (key == "AuthService.ChangePasswordAsync" && session is not null && (long)args[0]! != session.UserId)
@@ -447,7 +447,7 @@ public sealed class RpcDispatcher
         }
         catch (BusinessRuleException br)
         {
-            return new RpcResponse(false, Error: br.Message, Business: true);
+            return new RpcResponse(false, Error: br.Message, BusinessError: true);
         }
         catch (Exception ex)
         {
@@ -456,7 +456,7 @@ public sealed class RpcDispatcher
         }
     }
 
-    private static RpcResponse Refuse(string message) => new(false, Error: message, Business: true);
+    private static RpcResponse Refuse(string message) => new(false, Error: message, BusinessError: true);
 }
 
 public sealed class RpcEndpoint
@@ -472,7 +472,7 @@ public sealed class RpcEndpoint
 
     /// <summary>
     /// <c>null</c> when the body does not decrypt - wrong pairing code, corrupt data, or not a
-    /// WeldaNor client - so the caller can answer 404 as though nothing is here.
+    /// WeldaNor client - so the caller answers 403, which HttpRpcTransport reads as a refused PC.
     /// </summary>
     public async Task<byte[]?> HandleAsync(byte[] body)
     {

@@ -113,11 +113,11 @@ public class DashboardService
 		var sal = await sales(t, t);
 		var mil = await milling(t, t);
 		var today_ = new DashToday(
-			InYard: inYard,
-			WeighedIn: (int)weighed.Count, WeighedInQtl: Qtl(weighed.NetG),
-			PurchaseBills: (int)pur.n, PurchaseQtl: Qtl(pur.g), PurchaseRs: Rs(pur.p),
-			SalesInvoices: (int)sal.n, SalesQtl: Qtl(sal.g), SalesRs: Rs(sal.p),
-			MillingInputQtl: Qtl(mil.input), RiceOutputQtl: Qtl(mil.yield));
+			VehiclesInside: inYard,
+			Weighments: (int)weighed.Count, WeighedQtl: Qtl(weighed.NetG),
+			PurchaseBills: (int)pur.n, PurchaseQtl: Qtl(pur.g), PurchaseAmount: Rs(pur.p),
+			SalesInvoices: (int)sal.n, SalesQtl: Qtl(sal.g), SalesAmount: Rs(sal.p),
+			MilledQtl: Qtl(mil.input), RiceQtl: Qtl(mil.yield));
 
 		// Month is null only when all three streams are hidden; a single hidden stream still reads
 		// as zero inside it.
@@ -130,10 +130,10 @@ public class DashboardService
 			// Yield is rice out over paddy in, so 6,700,000 g from 10,000,000 g gives 67.00. It
 			// stays null when nothing was milled, which keeps "no milling" apart from 0%.
 			month = new DashMonth(
-				PurchaseQtl: Qtl(pur2.g), PurchaseRs: Rs(pur2.p),
-				SalesQtl: Qtl(sal2.g), SalesRs: Rs(sal2.p),
-				MillingInputQtl: Qtl(mil2.input),
-				YieldPct: mil2.input > 0 ? Math.Round(mil2.yield * 100m / mil2.input, 2) : null);
+				PurchaseQtl: Qtl(pur2.g), PurchaseAmount: Rs(pur2.p),
+				SalesQtl: Qtl(sal2.g), SalesAmount: Rs(sal2.p),
+				MilledQtl: Qtl(mil2.input),
+				OutturnPercent: mil2.input > 0 ? Math.Round(mil2.yield * 100m / mil2.input, 2) : null);
 		}
 
 		// ── Stock on hand, by kind — weight and bag count side by side ──
@@ -173,8 +173,8 @@ public class DashboardService
 			money = new DashMoney(
 				Cash: Rs(b.Where(x => x.Kind == "CASH").Sum(x => x.BalanceP)),
 				Bank: Rs(b.Where(x => x.Kind == "BANK").Sum(x => x.BalanceP)),
-				Debtors: Rs(debtors.Sum(x => x.BalanceP)),
-				Creditors: Rs(-creditors.Sum(x => x.BalanceP)));
+				ToReceive: Rs(debtors.Sum(x => x.BalanceP)),
+				ToPay: Rs(-creditors.Sum(x => x.BalanceP)));
 		}
 
 		// ── Things waiting on someone — completed weighments with no posted bill/invoice/receipt yet ──

@@ -218,7 +218,7 @@ public class StockService(
                   grams, r.Bags, value, id, no = entryNo, remarks = DocHelpers.Blank(r.Remarks), user = s.UserId, now }, tx);
         // This check runs after the new movement is in place. An edit that lowers the quantity
         // below what has already left the lot throws before commit is reached.
-        await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, new { batchId });
+        await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, [batchId]);
 
         await uow.CommitAsync();
         return id;
@@ -244,7 +244,7 @@ public class StockService(
         // The movement is removed before the check, so the check sees the lot as if this entry
         // never existed. If it throws, the status update and commit are never reached.
         await conn.ExecuteAsync("DELETE FROM stock_movements WHERE doc_type = 'OPENING' AND doc_id = @id", new { id }, tx);
-        await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, new { batchId = cur.BatchId });
+        await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, [cur.BatchId]);
         await conn.ExecuteAsync(
             "UPDATE opening_stock SET status = 'CANCELLED', cancel_reason = @reason, modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id",
             new { reason, user = s.UserId, now = DbFormat.Utc(clock.UtcNow), id }, tx);
