@@ -104,7 +104,7 @@ public sealed class MasterForm
 
     private FrameworkElement CreateEditor(MasterField f, object? value) => f.Kind switch
     {
-        FieldKind.Toggle => new CheckBox
+        FieldKind.Bool => new CheckBox
         {
             Content = "Yes",
             IsChecked = value is bool b && b,
@@ -115,7 +115,7 @@ public sealed class MasterForm
             SelectedDate = value is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : null,
         },
 
-        FieldKind.Options => new ComboBox
+        FieldKind.Choice => new ComboBox
         {
             ItemsSource = (f.Required ? f.Options : f.Options.Prepend(new ChoiceOption("", "—"))).ToList(),
             DisplayMemberPath = "Label",
@@ -141,17 +141,17 @@ public sealed class MasterForm
                 decimal dec => dec.ToString("0.###", Inv),
                 _ => Convert.ToString(value, Inv) ?? "",
             },
-            MaxLength = f.Kind is FieldKind.Text or FieldKind.Paragraph or FieldKind.Code ? f.MaxLength : 0,
+            MaxLength = f.Kind is FieldKind.Text or FieldKind.MultiLineText or FieldKind.Code ? f.MaxLength : 0,
         };
-        if (f.Kind == FieldKind.Paragraph)
+        if (f.Kind == FieldKind.MultiLineText)
         {
             box.AcceptsReturn = true;
             box.TextWrapping = TextWrapping.Wrap;
             box.MinHeight = 60;
         }
-        if (f.Kind is FieldKind.Code or FieldKind.HsnCode or FieldKind.Mobile or FieldKind.Pincode)
+        if (f.Kind is FieldKind.Code or FieldKind.Phone)
             box.CharacterCasing = CharacterCasing.Upper;
-        if (f.Kind is FieldKind.Decimal or FieldKind.Money or FieldKind.Integer or FieldKind.Percent)
+        if (f.Kind is FieldKind.Weight or FieldKind.Money or FieldKind.Integer or FieldKind.Percent)
             box.TextAlignment = TextAlignment.Right;
         // Time fields: a one-line hint of the expected format, no extra controls.
         if (f.Kind == FieldKind.Time)

@@ -48,7 +48,7 @@ public static class MasterQuickAdd
 
         // Only seed defaults for a genuinely fresh record — preset values win.
         if (record.Id == 0)
-            foreach (var f in def.Fields.Where(f => f.Kind == FieldKind.Toggle && record[f.Column] is null))
+            foreach (var f in def.Fields.Where(f => f.Kind == FieldKind.Bool && record[f.Column] is null))
                 record[f.Column] = f.Column == "track_batches";
         var lookups = await MasterForm.LoadLookupsAsync(def, session);
 

@@ -21,15 +21,15 @@ public static class ReportOutput
 	/// <summary>
 	/// Zero amounts and quantities print blank so sparse tables stay readable, but a zero percent
 	/// still shows "0.00". Indian grouping gives 1234567.5 as "12,34,567.50" for Money and
-	/// "12,34,568" for Qty.
+	/// "12,34,568" for Int.
 	/// </summary>
 	public static string Cell(ReportColumn c, object? v) => v switch
 	{
 		null                      => "",
-		decimal d when c.Kind == ColKind.Money3  => d == 0 ? "" : d.ToString("#,##0.###", Indian),
-		decimal d when c.Kind == ColKind.Money4  => d == 0 ? "" : d.ToString("#,##0.00", Indian),
+		decimal d when c.Kind == ColKind.Kg      => d == 0 ? "" : d.ToString("#,##0.###", Indian),
+		decimal d when c.Kind == ColKind.Qtl     => d == 0 ? "" : d.ToString("#,##0.00", Indian),
 		decimal d when c.Kind == ColKind.Money   => d == 0 ? "" : d.ToString("#,##0.00", Indian),
-		decimal d when c.Kind == ColKind.Qty     => d == 0 ? "" : d.ToString("#,##0", Indian),
+		decimal d when c.Kind == ColKind.Int     => d == 0 ? "" : d.ToString("#,##0", Indian),
 		decimal d when c.Kind == ColKind.Percent => d.ToString("0.00", Inv),
 		string s when c.Kind == ColKind.Date     => Fmt.Date(s),
 		_                                                   => Convert.ToString(v, Inv) ?? "",

@@ -34,7 +34,7 @@ public static class WeighingUi
     /// When no entry matches, the raw purpose code is shown instead.
     /// </summary>
     public static string PurposeLabel(string purpose) =>
-        GatePurposes.All.FirstOrDefault(p => p.Purpose == purpose).Label ?? purpose;
+        GatePurposes.All.FirstOrDefault(p => p.Code == purpose).Label ?? purpose;
 
     /// <summary>Indian-system number to words (Crore / Lakh / Thousand).</summary>
     public static string Words(long n)

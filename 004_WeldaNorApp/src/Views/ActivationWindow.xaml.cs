@@ -162,7 +162,7 @@ public partial class ActivationWindow : FluentWindow
                     WaitText.Text = reply.Message ?? "";
                     break;
 
-                case OnlineActivationStatus.Expired:
+                case OnlineActivationStatus.NotFound:
                     _poll.Stop();
                     _online.ClearPending();
                     // Resets to the empty form first so the error then appears below it.

@@ -87,7 +87,7 @@ public partial class LoginWindow : FluentWindow
             {
                 System.Windows.MessageBox.Show(
                     "Service access is opened on the server PC. After that the service engineer can log in from this PC too.",
-                    "WeldaNor", MessageBoxButton.OK, MessageBoxImage.Information);
+                    "WeldaNor", System.Windows.MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             var win = new ServiceAccessWindow { Owner = this };
@@ -162,7 +162,7 @@ public partial class LoginWindow : FluentWindow
                     ErrorText.Text = "This user account is disabled. Contact your administrator.";
                     break;
 
-                case LoginOutcome.BranchNotAuthorised:
+                case LoginOutcome.NoBranchAccess:
                     ErrorText.Text = "You do not have access to this unit.";
                     break;
 

@@ -14,7 +14,7 @@ public partial class PromptWindow : Wpf.Ui.Controls.FluentWindow
     public decimal? Kg { get; private set; }
     public string Reason => ReasonBox.Text.Trim();
 
-    public PromptWindow(string title, string message, string okText, bool askWeight,
+    public PromptWindow(string title, string message, string okText, bool askWeight = false,
         decimal? initialKg = null, bool reasonOptional = false)
     {
         InitializeComponent();

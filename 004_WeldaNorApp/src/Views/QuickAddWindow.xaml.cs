@@ -27,7 +27,7 @@ public partial class QuickAddWindow : Wpf.Ui.Controls.FluentWindow
         Title = Bar.Title = $"New — {def.Title}";
         Heading.Text = $"Add {def.Title.ToLowerInvariant()}";
 
-        _form = new MasterForm(def, lookups, quickAdd: true, owner: this);
+        _form = new MasterForm(def, lookups, canEdit: true, resourceOwner: this);
         _form.Build(FieldsPanel, preset);
         Loaded += (_, _) => _form.FirstEditor?.Focus();
     }

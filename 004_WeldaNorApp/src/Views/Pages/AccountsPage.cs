@@ -33,7 +33,7 @@ public partial class AccountsPage : UserControl
         }
         EMode.ItemsSource = new[] { "Cash", "Cheque", "UPI", "NEFT / RTGS", "Adjustment" };
         // Party accounts are not created from this form.
-        AKind.ItemsSource = AccountKinds.All.Where(k => k.Code != "PARTY").Select(k => new { k.Code, k.Name }).ToList();
+        AKind.ItemsSource = AccountKinds.All.Where(k => k.Code != "PARTY").Select(k => new { k.Code, k.Label }).ToList();
         // The financial year starts on April 1. In January–March that is April 1 of the previous
         // calendar year.
         var fyStart = DateTime.Today.Month >= 4 ? new DateTime(DateTime.Today.Year, 4, 1) : new DateTime(DateTime.Today.Year - 1, 4, 1);
@@ -301,14 +301,14 @@ public partial class AccountsPage : UserControl
     private async void ShowOutstanding_Click(object sender, RoutedEventArgs e)
     {
         // Grouped by party, Debit is shown as "To receive" and Credit as "To pay".
-        var rows = await _svc.BalancesAsync(_session, D(OAsOf), groupByParty: true);
+        var rows = await _svc.BalancesAsync(_session, D(OAsOf), partiesOnly: true);
         OutstandingGrid.ItemsSource = rows;
         OutstandingTotal.Text = $"To receive ₹ {Money.FromRupees(rows.Sum(r => r.Debit))}   ·   To pay ₹ {Money.FromRupees(rows.Sum(r => r.Credit))}";
     }
 
     private async void ShowTrial_Click(object sender, RoutedEventArgs e)
     {
-        var rows = await _svc.BalancesAsync(_session, D(TAsOf), groupByParty: false);
+        var rows = await _svc.BalancesAsync(_session, D(TAsOf), partiesOnly: false);
         TrialGrid.ItemsSource = rows;
         var debit = rows.Sum(r => r.Debit);
         var credit = rows.Sum(r => r.Credit);

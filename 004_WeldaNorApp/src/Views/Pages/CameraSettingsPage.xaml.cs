@@ -33,7 +33,7 @@ public partial class CameraSettingsPage : UserControl
     {
         InitializeComponent();
         ENo.ItemsSource = new[] { 1, 2, 3, 4 };
-        EBrand.ItemsSource = CameraUrls.Brands.Select(b => new { b.brand, b.label }).ToList();
+        EBrand.ItemsSource = CameraUrls.Brands.Select(b => new { b.Code, b.Label }).ToList();
 
         // Live URL preview as the operator fills the form
         foreach (var t in new Wpf.Ui.Controls.TextBox[] { EHost, ERtspPort, EHttpPort, EChannel, ERtsp, ESnap, EUser })
@@ -92,7 +92,7 @@ public partial class CameraSettingsPage : UserControl
         // picks 2. When all four are taken it falls back to 1, which is already in use.
         var no = Enumerable.Range(1, 4).FirstOrDefault(n => !used.Contains(n), 1);
         Show(new CameraInfo(0, wbId, no, no == 1 ? "Front" : no == 2 ? "Back" : $"Camera {no}",
-            "HIKVISION", "", 554, 80, 1, true, "admin"));
+            "HIKVISION", "", 554, 80, 1, true, "admin", "", "", "", true, 0));
     }
 
     private void Show(CameraInfo c)
@@ -283,7 +283,7 @@ public partial class CameraSettingsPage : UserControl
         /// Every stored brand must be listed in CameraUrls.Brands, because First throws when it
         /// finds no match.
         /// </summary>
-        public string BrandText => CameraUrls.Brands.First(b => b.brand == Info.Brand).label;
+        public string BrandText => CameraUrls.Brands.First(b => b.Code == Info.Brand).Label;
         public string AddressText => Info.Brand == "CUSTOM" ? (Info.RtspUrl ?? "") : $"{Info.Host}  ch {Info.Channel}";
         public string StatusText => Info.IsActive ? "Active" : "Inactive";
     }

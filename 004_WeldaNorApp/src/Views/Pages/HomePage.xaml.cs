@@ -374,7 +374,7 @@ public partial class HomePage : System.Windows.Controls.UserControl
         {
             BackupText.Text = "Backups are made on the server PC automatically every day.";
         }
-        else if (config.DeploymentMode == WeldaNor.Domain.DeploymentMode.Service)
+        else if (config.DeploymentMode == WeldaNor.Domain.DeploymentMode.Server)
         {
             BackupText.Text = "The WeldaNor Server service also makes a backup every day.";
         }

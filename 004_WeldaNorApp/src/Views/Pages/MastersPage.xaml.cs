@@ -218,7 +218,7 @@ public partial class MastersPage : UserControl
         if (!_canEdit) { ShowEditor(null); return; }
 
         var rec = new MasterRecord();
-        foreach (var f in _def.Fields.Where(f => f.Kind is FieldKind.Boolean))
+        foreach (var f in _def.Fields.Where(f => f.Kind is FieldKind.Bool))
             rec[f.Column] = f.Column == "track_batches"; // sensible default: track batches on
         ShowEditor(rec);
     }

@@ -104,7 +104,7 @@ public partial class ReportsPage : UserControl
 
     private void ShowParams(ReportParams p)
     {
-        RangePanel.Visibility = p.HasFlag(ReportParams.Range) ? Visibility.Visible : Visibility.Collapsed;
+        RangePanel.Visibility = p.HasFlag(ReportParams.DateRange) ? Visibility.Visible : Visibility.Collapsed;
         AsOnPanel.Visibility = p.HasFlag(ReportParams.AsOn) ? Visibility.Visible : Visibility.Collapsed;
         AccountPanel.Visibility = p.HasFlag(ReportParams.Account) ? Visibility.Visible : Visibility.Collapsed;
         SeasonPanel.Visibility = p.HasFlag(ReportParams.Season) ? Visibility.Visible : Visibility.Collapsed;

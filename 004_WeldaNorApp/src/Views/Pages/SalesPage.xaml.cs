@@ -172,7 +172,7 @@ public partial class SalesPage
         SaveButton.Content = "Save changes (Ctrl+S)";
         ErrorText.Text = "";
         WeighmentText.Text = inv.WeighmentId is { } w ? $"Linked to weighment #{w}." : "Standalone invoice.";
-        ECustomer.SelectedValue = inv.PartyId;
+        ECustomer.SelectedValue = inv.CustomerId;
         EVehicle.Text = inv.VehicleNumber ?? "";
         EVehicle.IsReadOnly = true;
         ERemarks.Text = inv.Remarks ?? "";
@@ -181,8 +181,8 @@ public partial class SalesPage
         {
             // Saved lines are rebuilt as editor rows. QtyG / 1000 gives the kg the editor works in
             // (1,250,000 → 1,250 kg), and RateP is divided by 100 for the rate per quintal.
-            _lines.Add(new LineRow(new SaleableStock(l.ItemId, l.VarietyId, l.GodownId, "", l.QtyG / 1000m,
-                l.ItemName, l.VarietyName ?? "", l.GodownName), l.Bags ?? 0, l.QtyG / 1000m, (decimal)l.RateP / 100));
+            _lines.Add(new LineRow(new SaleableStock(l.ItemId, l.ItemName, l.VarietyId, l.VarietyName,
+                l.GodownId, l.GodownName, l.Bags, l.QtyG / 1000m), l.Bags, l.QtyG / 1000m, (decimal)l.RateP / 100));
         }
         await ReloadStockAsync();
         FormScroll.ScrollToTop();

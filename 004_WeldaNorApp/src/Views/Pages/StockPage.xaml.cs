@@ -86,7 +86,7 @@ public partial class StockPage : UserControl
 
     private async Task ReloadAsync()
     {
-        var rows = await _svc.BalancesAsync(_session, ByLot.IsChecked == true, all: false);
+        var rows = await _svc.BalancesAsync(_session, ByLot.IsChecked == true, includeZero: false);
         SummaryGrid.ItemsSource = rows;
         LotColumn.Visibility = ByLot.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         // Totals are per item name across godowns and lots. For example, Wheat rows of 10.50 and

@@ -38,7 +38,7 @@ public partial class WeighbridgePage : UserControl
     {
         InitializeComponent();
         GPurpose.ItemsSource = GatePurposes.All
-            .Select(p => new { p.Code, p.English })
+            .Select(p => new { p.Code, p.Label })
             .ToList();
         _timer.Tick += (_, _) => UpdateLive();
         Loaded += async (_, _) => await InitAsync();
@@ -209,7 +209,7 @@ public partial class WeighbridgePage : UserControl
         var r = _source.Last;
         switch (_source.Status)
         {
-            case IndicatorStatus.Connecting:
+            case IndicatorStatus.Disconnected:
                 SetPill("NOT CONNECTED", Red);
                 LiveWeight.Text = "—";
                 LiveHint.Text = _source.LastError ?? "Opening port…";
@@ -466,7 +466,7 @@ public partial class WeighbridgePage : UserControl
         await RunAsync(async () =>
         {
             var after = await _svc.CaptureAsync(_session, new CaptureRequest(v.GateEntryId, wb.Id,
-                v.WeighmentId is null ? ChosenFirstSide() : null, CaptureMode.Live, reading.Kg, reading.Raw));
+                v.WeighmentId is null ? ChosenFirstSide() : null, WeldaNor.Services.Weighing.CaptureMode.Auto, reading.Kg, reading.Raw, null));
             // SavePhotosAsync catches its own errors, so a photo failure never stops the reload
             // and automatic slip print below.
             await SavePhotosAsync(shots, v, after);
@@ -479,7 +479,7 @@ public partial class WeighbridgePage : UserControl
         var v = _selected;
         if (v is null || WeighbridgeBox.SelectedItem is not WeighbridgeInfo wb) return;
         var dlg = new PromptWindow("Manual weight", "Vehicle " + v.VehicleNumber + ". Use only when the indicator cannot be used. The weight is marked 'manual' on the slip and in reports.",
-            "Save weight", needsKg: true) { Owner = Window.GetWindow(this) };
+            "Save weight", askWeight: true) { Owner = Window.GetWindow(this) };
         if (dlg.ShowDialog() != true) return;
         // Shots start before the save round-trip, so the photos match the moment the weight was
         // entered.
@@ -487,7 +487,7 @@ public partial class WeighbridgePage : UserControl
         await RunAsync(async () =>
         {
             var after = await _svc.CaptureAsync(_session, new CaptureRequest(v.GateEntryId, wb.Id,
-                v.WeighmentId is null ? ChosenFirstSide() : null, CaptureMode.Manual, dlg.Kg, null, dlg.Reason));
+                v.WeighmentId is null ? ChosenFirstSide() : null, WeldaNor.Services.Weighing.CaptureMode.Manual, dlg.Kg, null, dlg.Reason));
             await SavePhotosAsync(shots, v, after);
             await AfterCaptureAsync(after, dlg.Kg!.Value);
         }, VError);
@@ -509,7 +509,7 @@ public partial class WeighbridgePage : UserControl
         await RunAsync(async () =>
         {
             var after = await _svc.CaptureAsync(_session, new CaptureRequest(v.GateEntryId, wb.Id,
-                v.WeighmentId is null ? WeighSide.Tare : null, CaptureMode.FixedTare));
+                v.WeighmentId is null ? WeighSide.Tare : null, WeldaNor.Services.Weighing.CaptureMode.PreTare, null, null, null));
             // The service fills in the stored tare, so the saved value is read back from the
             // result.
             await AfterCaptureAsync(after, after.TareKg.GetValueOrDefault());
@@ -571,7 +571,7 @@ public partial class WeighbridgePage : UserControl
         var current = side == WeighSide.Gross ? v.GrossKg : v.TareKg;
         var dlg = new PromptWindow("Correct " + side.ToString().ToLowerInvariant() + " weight",
             $"Vehicle {v.VehicleNumber}. Current {side.ToString().ToLowerInvariant()}: {WeighingUi.Kg(current)}. The old value stays in the audit trail.",
-            "Save correction", needsKg: true, initialKg: current) { Owner = Window.GetWindow(this) };
+            "Save correction", askWeight: true, initialKg: current) { Owner = Window.GetWindow(this) };
         if (dlg.ShowDialog() != true) return;
         await RunAsync(async () =>
         {

@@ -33,7 +33,7 @@ public partial class WeighbridgeSetupPage : UserControl {
         EDataBits.ItemsSource = new[] { "8", "7" };
         EParity.ItemsSource = WeighbridgeAdminService.ParityValues;
         EStopBits.ItemsSource = WeighbridgeAdminService.StopBitValues;
-        EProtocol.ItemsSource = WeighingUi.ProtocolOptions.Select(o => new { o.Value, o.Label }).ToList();
+        EProtocol.ItemsSource = WeighingUi.ProtocolOptions.Select(o => new { o.Code, o.Label }).ToList();
         RefreshPorts();
 
         _statusTimer.Tick += (_, _) => UpdateTestStatus();
@@ -78,7 +78,7 @@ public partial class WeighbridgeSetupPage : UserControl {
         Show(new WeighbridgeInfo(0, "WB1", "Main weighbridge",
             SerialIndicatorSource.AvailablePorts().FirstOrDefault(), 9600, 8, "None", "One", "AUTO",
             StableReadings: 5, StableToleranceKg: 0m, MinWeightKg: 100m, CapacityKg: 60000m,
-            Simulate: false, IsActive: true, BranchId: 0));
+            Simulate: false, IsActive: true, RowVersion: 0));
     }
 
     private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
@@ -196,7 +196,7 @@ public partial class WeighbridgeSetupPage : UserControl {
         TestWeight.Text = last is null ? "—" : $"{last.Kg:#,##0.###} kg";
         TestStatus.Text = _test.Status switch {
             IndicatorStatus.Disconnected => "Not connected — " + (_test.LastError ?? "opening port…"),
-            IndicatorStatus.Online => "Port open, but no data from the indicator. Check baud rate, cable and that the indicator is on.",
+            IndicatorStatus.NoData => "Port open, but no data from the indicator. Check baud rate, cable and that the indicator is on.",
             _ => last!.Stable ? "Connected · STABLE" : "Connected · weight moving",
         };
     }
