@@ -111,7 +111,7 @@ public static class MasterCatalog
         new(Vehicles, "Vehicles", "Parties & transport", Vehicles, MasterScope.Company,
             new[]
             {
-                new MasterField("number", "Vehicle number", FieldKind.Code) { Required = true, Unique = true, MaxLength = 15, Help = "Spaces and hyphens are removed: AP12AB1234" },
+                new MasterField("number", "Vehicle number", FieldKind.Code) { Required = true, Unique = true, MaxLength = 15, Help = "Spaces, hyphens and other symbols are removed: AP12AB1234" },
                 new MasterField("vehicle_type", "Type", FieldKind.Choice)
                 {
                     Required = true,
@@ -137,6 +137,8 @@ public static class MasterCatalog
             SortColumn = "number",
             OnSaving = ctx =>
             {
+                // The number is kept in the gate's form (letters and digits only), so gate-in finds the vehicle.
+                if (ctx.NewDb.GetValueOrDefault("number") is string number) ctx.NewDb["number"] = Weighing.GateWeighmentService.NormaliseVehicle(number);
                 // Stamp the capture time of the empty weight whenever it changes.
                 // A missing `OldDb`, or a missing column in it, means "no previous value".
                 var oldValue = ctx.OldDb != null && ctx.OldDb.TryGetValue("fixed_tare_g", out var old) ? old : null;

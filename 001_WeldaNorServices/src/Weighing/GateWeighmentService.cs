@@ -365,7 +365,7 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
                 UPDATE weighments SET {sideCol}_g = @grams, {sideCol}_at_utc = @now, {sideCol}_mode = @mode, net_g = @net, status = 'COMPLETED',
                     weighbridge_id = @WeighbridgeId, modified_by = @user, modified_at_utc = @now, row_version = row_version + 1
                 WHERE id = @id AND row_version = @rv
-                """, new { grams, now, mode, net = grossForNet - tareForNet, r.WeighbridgeId, user = s.UserId, w.Id, rv = w.RowVersion }, tx);
+                """, new { grams, now, mode, net = grossForNet - tareForNet, r.WeighbridgeId, user = s.UserId, id = w.Id, rv = w.RowVersion }, tx);
             // For the second capture, the reading and the audit attach to the existing weighment
             // id.
             readingId = w.Id;
@@ -427,12 +427,12 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
         await c.ExecuteAsync($"""
             UPDATE weighments SET {sideCol}_g = @grams, {sideCol}_mode = 'MANUAL', net_g = CASE WHEN status = 'COMPLETED' THEN @net ELSE net_g END,
                 modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id AND row_version = @rv
-            """, new { grams, net = newGross - newTare, user = s.UserId, now, w.Id, rv = w.RowVersion }, tx);
+            """, new { grams, net = newGross - newTare, user = s.UserId, now, id = w.Id, rv = w.RowVersion }, tx);
         // Each correction adds a CORRECTION reading. Together with the earlier readings and the
         // audit old/new values, the superseded weight stays on record.
         await c.ExecuteAsync(
             "INSERT INTO weighment_readings (weighment_id, side, mode, weight_g, stable, reason, user_id, captured_at_utc) VALUES (@id, @side, 'CORRECTION', @grams, 1, @reason, @user, @now)",
-            new { w.Id, side = side.ToString().ToUpperInvariant(), grams, reason, user = s.UserId, now }, tx);
+            new { id = w.Id, side = side.ToString().ToUpperInvariant(), grams, reason, user = s.UserId, now }, tx);
 
         await audit.WriteAsync(uow, s.UserId, "weighments", w.Id, "CORRECT_" + side.ToString().ToUpperInvariant(),
             new { Kg = new Weight(oldGrams.Value).Kg }, new { Kg = kg }, reason);
@@ -462,7 +462,7 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
 
         await c.ExecuteAsync(
             "UPDATE weighments SET status = 'CANCELLED', cancel_reason = @reason, modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id",
-            new { reason, user = s.UserId, now = DbFormat.Utc(clock.UtcNow), w.Id }, tx);
+            new { reason, user = s.UserId, now = DbFormat.Utc(clock.UtcNow), id = w.Id }, tx);
         await audit.WriteAsync(uow, s.UserId, "weighments", w.Id, "CANCEL", null, null, reason);
         await uow.CommitAsync();
     }

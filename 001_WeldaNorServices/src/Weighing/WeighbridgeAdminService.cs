@@ -109,7 +109,7 @@ VALUES (@b, @code, @name, @port, @BaudRate, @DataBits, @Parity, @StopBits, @Prot
 @"UPDATE weighbridges SET code = @code, name = @name, com_port = @port, baud_rate = @BaudRate, data_bits = @DataBits, parity = @Parity,
     stop_bits = @StopBits, protocol = @Protocol, stable_readings = @StableReadings, stable_tolerance_g = @tol, min_weight_g = @min,
     capacity_g = @cap, simulate = @sim, is_active = @active, modified_by = @user, modified_at_utc = @now, row_version = row_version + 1
-WHERE id = @id AND branch_id = @b AND row_version = @rv", new { values.code, values.name, values.port, w.BaudRate, w.DataBits, w.Parity, w.StopBits, w.Protocol, w.StableReadings, values.tol, values.min, values.cap, values.sim, values.active, values.user, values.now, w.Id, b = s.BranchId, rv = w.RowVersion }, tx);
+WHERE id = @id AND branch_id = @b AND row_version = @rv", new { values.code, values.name, values.port, w.BaudRate, w.DataBits, w.Parity, w.StopBits, w.Protocol, w.StableReadings, values.tol, values.min, values.cap, values.sim, values.active, values.user, values.now, id = w.Id, b = s.BranchId, rv = w.RowVersion }, tx);
             // Zero rows means another save has already bumped row_version, or the id is not in
             // this branch. Nothing is written, and the throw discards the transaction.
             if (rows == 0) throw new BusinessRuleException("This weighbridge was changed by someone else. Please reload and try again.");
