@@ -4,8 +4,8 @@ namespace WeldaNor.Data;
 
 /// <summary>
 /// Opens connections to the one SQLite database file. Every connection runs with foreign
-/// keys on and waits for a lock rather than failing at once; the file is in WAL mode so that
-/// readers, the app and the server can share it.
+/// keys on and waits up to 30 seconds for a lock held by another connection or process rather
+/// than failing at once.
 /// </summary>
 public sealed class SqliteConnectionFactory
 {
@@ -26,11 +26,6 @@ public sealed class SqliteConnectionFactory
     {
         var conn = new SqliteConnection(_connectionString);
         await conn.OpenAsync();
-        using (var cmd = conn.CreateCommand())
-        {
-            cmd.CommandText = "PRAGMA journal_mode = WAL; PRAGMA busy_timeout = 30000;";
-            await cmd.ExecuteNonQueryAsync();
-        }
         return conn;
     }
 }
