@@ -37,12 +37,20 @@ public static class ProtectedData
         return plain;
     }
 
-    /// <summary>The scope's key, made on first use and kept in a file only this account can read.</summary>
+    /// <summary>
+    /// The scope's key, made on first use and kept in a file only this account can read. The
+    /// machine key lives in the common application data folder, or in this account's own folder
+    /// when that one is not writable.
+    /// </summary>
     private static byte[] KeyFor(DataProtectionScope scope)
     {
-        string folder = Environment.GetFolderPath(scope == DataProtectionScope.LocalMachine
-            ? Environment.SpecialFolder.CommonApplicationData
-            : Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+        try { return KeyIn(scope == DataProtectionScope.LocalMachine ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.LocalApplicationData, scope); }
+        catch (UnauthorizedAccessException) { return KeyIn(Environment.SpecialFolder.LocalApplicationData, scope); }
+    }
+
+    private static byte[] KeyIn(Environment.SpecialFolder root, DataProtectionScope scope)
+    {
+        string folder = Environment.GetFolderPath(root, Environment.SpecialFolderOption.Create);
         string file = Path.Combine(folder, ".weldanor-dpapi", scope + ".key");
         lock (typeof(ProtectedData))
         {
