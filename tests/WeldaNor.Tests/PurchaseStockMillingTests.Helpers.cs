@@ -19,23 +19,16 @@ public partial class PurchaseStockMillingTests
     private static async Task<Masters> MastersAsync(TestHost h)
     {
         var masters = h.Get<MasterService>();
-        async Task<long> Save(string key, params (string Column, object? Value)[] values)
-        {
-            var record = new MasterRecord();
-            foreach (var (column, value) in values) record[column] = value;
-            return (await masters.SaveAsync(MasterCatalog.Get(key), h.Session, record)).Id;
-        }
-        long godownA = await Save(MasterCatalog.Godowns, ("code", "GA"), ("name", "Godown A"));
-        long godownB = await Save(MasterCatalog.Godowns, ("code", "GB"), ("name", "Godown B"));
-        long variety = await Save(MasterCatalog.Varieties, ("kind", "PADDY"), ("code", "SONA"), ("name", "Sona"));
-        long supplier = await Save(MasterCatalog.Parties, ("name", "Ramaiah"), ("roles", new[] { "SUPPLIER" }), ("village", "Kothapalli"));
-        long broker = await Save(MasterCatalog.Parties, ("name", "Venkat Agencies"), ("roles", new[] { "BROKER" }));
-        long customer = await Save(MasterCatalog.Parties, ("name", "Balaji Traders"), ("roles", new[] { "CUSTOMER" }));
-        long machine = await Save(MasterCatalog.Machines, ("code", "HL1"), ("name", "Huller 1"), ("machine_type", "MILLING"));
+        long godownA = await h.MasterAsync(MasterCatalog.Godowns, ("code", "GA"), ("name", "Godown A"));
+        long godownB = await h.MasterAsync(MasterCatalog.Godowns, ("code", "GB"), ("name", "Godown B"));
+        long variety = await h.MasterAsync(MasterCatalog.Varieties, ("kind", "PADDY"), ("code", "SONA"), ("name", "Sona"));
+        long supplier = await h.MasterAsync(MasterCatalog.Parties, ("name", "Ramaiah"), ("roles", new[] { "SUPPLIER" }), ("village", "Kothapalli"));
+        long broker = await h.MasterAsync(MasterCatalog.Parties, ("name", "Venkat Agencies"), ("roles", new[] { "BROKER" }));
+        long customer = await h.MasterAsync(MasterCatalog.Parties, ("name", "Balaji Traders"), ("roles", new[] { "CUSTOMER" }));
+        long machine = await h.MasterAsync(MasterCatalog.Machines, ("code", "HL1"), ("name", "Huller 1"), ("machine_type", "MILLING"));
         var items = (await masters.ListAsync(MasterCatalog.Get(MasterCatalog.Items), h.Session, false))
             .ToDictionary(r => (string)r["category"]!, r => r.Id);
-        long wb = await h.Get<WeighbridgeAdminService>().SaveAsync(h.Session, new WeighbridgeInfo(0, "WB1", "Main bridge", null, 9600, 8,
-            "None", "One", "AUTO", 3, 20m, 100m, 60_000m, Simulate: true, IsActive: true, 0));
+        long wb = await h.WeighbridgeAsync();
         return new Masters(godownA, godownB, variety, supplier, broker, customer, machine, items["PADDY"], items["RAW_RICE"],
             items["BROKEN_RICE"], items["RICE_BRAN"], items["RICE_HUSK"], wb);
     }

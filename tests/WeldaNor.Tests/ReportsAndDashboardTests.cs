@@ -27,13 +27,6 @@ public class ReportsAndDashboardTests
     /// <summary>What the seed made, for the expectations.</summary>
     private sealed record Seeded(long Supplier, long SupplierAccount, long Season, long Weighbridge, long Godown, long Paddy, string Slip, string GateIn);
 
-    private static async Task<long> MasterAsync(TestHost h, string master, params (string Column, object? Value)[] values)
-    {
-        var record = new MasterRecord();
-        foreach (var (column, value) in values) record[column] = value;
-        return (await h.Get<MasterService>().SaveAsync(MasterCatalog.Get(master), h.Session, record)).Id;
-    }
-
     private static async Task<long> IdAsync(TestHost h, string sql)
     {
         await using var c = await h.Get<SqliteConnectionFactory>().OpenAsync();
@@ -57,17 +50,16 @@ public class ReportsAndDashboardTests
     /// </summary>
     private static async Task<Seeded> SeedAsync(TestHost h)
     {
-        long supplier = await MasterAsync(h, MasterCatalog.Parties, ("name", "Ramaiah"), ("roles", new[] { "SUPPLIER" }), ("village", "Kota"));
-        long customer = await MasterAsync(h, MasterCatalog.Parties, ("name", "Balaji Traders"), ("roles", new[] { "CUSTOMER" }), ("state_code", "33"));
-        long agency = await MasterAsync(h, MasterCatalog.Agencies, ("code", "FCI"), ("name", "FCI Telangana"), ("agency_type", "FCI"));
-        long godown = await MasterAsync(h, MasterCatalog.Godowns, ("code", "G1"), ("name", "Main godown"));
-        long rice = await MasterAsync(h, MasterCatalog.Items, ("name", "Sona rice"), ("category", "RAW_RICE"), ("hsn_code", "1006"), ("track_batches", true),
+        long supplier = await h.MasterAsync(MasterCatalog.Parties, ("name", "Ramaiah"), ("roles", new[] { "SUPPLIER" }), ("village", "Kota"));
+        long customer = await h.MasterAsync(MasterCatalog.Parties, ("name", "Balaji Traders"), ("roles", new[] { "CUSTOMER" }), ("state_code", "33"));
+        long agency = await h.MasterAsync(MasterCatalog.Agencies, ("code", "FCI"), ("name", "FCI Telangana"), ("agency_type", "FCI"));
+        long godown = await h.MasterAsync(MasterCatalog.Godowns, ("code", "G1"), ("name", "Main godown"));
+        long rice = await h.MasterAsync(MasterCatalog.Items, ("name", "Sona rice"), ("category", "RAW_RICE"), ("hsn_code", "1006"), ("track_batches", true),
             ("base_uom_id", await IdAsync(h, "SELECT id FROM uoms WHERE code = 'QTL'")), ("tax_id", await IdAsync(h, "SELECT id FROM taxes WHERE gst_rate_bp = 500")));
         long paddy = await IdAsync(h, "SELECT id FROM items WHERE name = 'Paddy'");
         long bran = await IdAsync(h, "SELECT id FROM items WHERE name = 'Rice bran'");
         long husk = await IdAsync(h, "SELECT id FROM items WHERE name = 'Rice husk'");
-        long wb = await h.Get<WeighbridgeAdminService>().SaveAsync(h.Session,
-            new WeighbridgeInfo(0, "WB1", "Main weighbridge", null, 9600, 8, "None", "One", "AUTO", 3, 10m, 100m, 60000m, true, true, 0));
+        long wb = await h.WeighbridgeAsync();
 
         await h.Get<StockService>().SaveOpeningAsync(h.Session, new OpeningStockInput(0, 0, godown, paddy, null, 50, 5000m, 2000m, ""));
         h.Clock.UtcNow = h.Clock.UtcNow.AddDays(1);

@@ -87,7 +87,7 @@ public partial class SalesAccountsCmrTests
     {
         await using TestHost h = await TestHost.StartAsync();
         var acc = h.Get<AccountsService>();
-        long supplier = await MasterAsync(h, "parties", ("name", "Murugan Paddy Traders"), ("roles", new[] { "SUPPLIER" }), ("village", "Kumbakonam"));
+        long supplier = await h.MasterAsync("parties", ("name", "Murugan Paddy Traders"), ("roles", new[] { "SUPPLIER" }), ("village", "Kumbakonam"));
 
         long bank = await NewAccountAsync(h, " State Bank of India ", "BANK", 50_000m);
         await NewAccountAsync(h, "Owner's capital", "CAPITAL", -50_000m);

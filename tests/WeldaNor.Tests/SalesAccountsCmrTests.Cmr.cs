@@ -18,9 +18,9 @@ public partial class SalesAccountsCmrTests
 
     private static async Task<CmrSetup> CmrSetupAsync(TestHost h, long? godown = null)
     {
-        long agency = await MasterAsync(h, MasterCatalog.Agencies, ("code", "FCI-TN"), ("name", "FCI Tamil Nadu"), ("agency_type", "FCI"));
+        long agency = await h.MasterAsync(MasterCatalog.Agencies, ("code", "FCI-TN"), ("name", "FCI Tamil Nadu"), ("agency_type", "FCI"));
         long season = await h.Get<CmrService>().SaveSeasonAsync(h.Session, Season(agency, "Kharif 2026-27"));
-        long variety = await MasterAsync(h, MasterCatalog.Varieties, ("kind", "PADDY"), ("code", "BPT"), ("name", "BPT 5204"));
+        long variety = await h.MasterAsync(MasterCatalog.Varieties, ("kind", "PADDY"), ("code", "BPT"), ("name", "BPT 5204"));
         return new CmrSetup(agency, season, godown ?? await GodownAsync(h, "G1"), await ItemAsync(h, "Paddy"), variety, await ItemAsync(h, "Raw rice"));
     }
 
@@ -62,7 +62,7 @@ public partial class SalesAccountsCmrTests
         await using TestHost h = await TestHost.StartAsync();
         CmrSetup x = await CmrSetupAsync(h);
         var cmr = h.Get<CmrService>();
-        await WeighAsync(h, await WeighbridgeAsync(h), "TN 02 CD 5678", "INWARD_CMR", null, x.Agency, x.Paddy, 250, WeighSide.Gross, 25_000m, 10_000m);
+        await WeighAsync(h, await h.WeighbridgeAsync(), "TN 02 CD 5678", "INWARD_CMR", null, x.Agency, x.Paddy, 250, WeighSide.Gross, 25_000m, 10_000m);
 
         PendingCmrWeighment pending = Assert.Single(await cmr.ListPendingWeighmentsAsync(h.Session));
         Assert.Equal(("TN02CD5678", "FCI Tamil Nadu", 250, "TS-101", 15_000m), (pending.VehicleNumber, pending.AgencyName, pending.Bags, pending.ReferenceNo, pending.NetKg));
@@ -88,7 +88,7 @@ public partial class SalesAccountsCmrTests
         await using TestHost h = await TestHost.StartAsync();
         CmrSetup x = await CmrSetupAsync(h);
         var cmr = h.Get<CmrService>();
-        await WeighAsync(h, await WeighbridgeAsync(h), "TN02CD5678", "INWARD_CMR", null, x.Agency, x.Paddy, 250, WeighSide.Gross, 25_000m, 10_000m);
+        await WeighAsync(h, await h.WeighbridgeAsync(), "TN02CD5678", "INWARD_CMR", null, x.Agency, x.Paddy, 250, WeighSide.Gross, 25_000m, 10_000m);
         long weighment = (await cmr.ListPendingWeighmentsAsync(h.Session)).Single().WeighmentId;
         await cmr.SaveReceiptAsync(h.Session, Receipt(x, weighment, 250, 0m));
 
@@ -155,7 +155,7 @@ public partial class SalesAccountsCmrTests
         await RefusedAsync(() => cmr.CancelAsync(h.Session, "DELIVERY", delivery, "Depot rejected the lot"), "This entry is already cancelled.");
 
         // A weighed receipt nothing has drawn on cancels, and its weighment is pending again.
-        await WeighAsync(h, await WeighbridgeAsync(h), "TN02CD5678", "INWARD_CMR", null, x.Agency, x.Paddy, 250, WeighSide.Gross, 25_000m, 10_000m);
+        await WeighAsync(h, await h.WeighbridgeAsync(), "TN02CD5678", "INWARD_CMR", null, x.Agency, x.Paddy, 250, WeighSide.Gross, 25_000m, 10_000m);
         long weighment = (await cmr.ListPendingWeighmentsAsync(h.Session)).Single().WeighmentId;
         long weighed = await cmr.SaveReceiptAsync(h.Session, Receipt(x, weighment, 250, 0m));
         await cmr.CancelAsync(h.Session, "RECEIPT", weighed, "Sent to the wrong mill");

@@ -23,18 +23,11 @@ public partial class SalesAccountsCmrTests
     // The company's GSTIN is 33… (Tamil Nadu), so a 33 buyer is intra-state.
     private const string LocalGstin = "33AAAPL1234C1Z5";
 
-    private static async Task<long> MasterAsync(TestHost h, string key, params (string Column, object? Value)[] values)
-    {
-        var record = new MasterRecord();
-        foreach ((string column, object? value) in values) record[column] = value;
-        return (await h.Get<MasterService>().SaveAsync(MasterCatalog.Get(key), h.Session, record)).Id;
-    }
-
     private static Task<long> PartyAsync(TestHost h, string name, string role, string? stateCode = null, string? gstin = null)
-        => MasterAsync(h, MasterCatalog.Parties, ("name", name), ("roles", new[] { role }), ("state_code", stateCode), ("gstin", gstin));
+        => h.MasterAsync(MasterCatalog.Parties, ("name", name), ("roles", new[] { role }), ("state_code", stateCode), ("gstin", gstin));
 
     private static Task<long> GodownAsync(TestHost h, string code)
-        => MasterAsync(h, MasterCatalog.Godowns, ("code", code), ("name", "Godown " + code));
+        => h.MasterAsync(MasterCatalog.Godowns, ("code", code), ("name", "Godown " + code));
 
     private static async Task<long> ItemAsync(TestHost h, string name)
         => (await h.Get<MasterService>().LookupAsync(MasterCatalog.Items, h.Session)).Single(i => i.Display == name).Id;
@@ -53,10 +46,6 @@ public partial class SalesAccountsCmrTests
 
     private static Task<long> OpeningAsync(TestHost h, long godown, long item, long? variety, int bags, decimal kg, decimal ratePerQtl = 3000m)
         => h.Get<StockService>().SaveOpeningAsync(h.Session, new OpeningStockInput(0, 0, godown, item, variety, bags, kg, ratePerQtl, ""));
-
-    private static Task<long> WeighbridgeAsync(TestHost h)
-        => h.Get<WeighbridgeAdminService>().SaveAsync(h.Session, new WeighbridgeInfo(0, "WB1", "Main bridge", null, 9600, 8, "None", "One",
-            "AUTO", 3, 20m, 100m, 60000m, Simulate: true, IsActive: true, 0));
 
     /// <summary>A vehicle gated in and weighed both sides; returns its completed visit.</summary>
     private static async Task<VisitRow> WeighAsync(TestHost h, long weighbridge, string vehicle, string purpose, long? partyId, long? agencyId,
@@ -129,7 +118,7 @@ public partial class SalesAccountsCmrTests
         await using TestHost h = await TestHost.StartAsync();
         SalesSetup x = await SalesSetupAsync(h);
         var sales = h.Get<SalesService>();
-        long wb = await WeighbridgeAsync(h);
+        long wb = await h.WeighbridgeAsync();
         await WeighAsync(h, wb, "TN 01 AB 1234", "OUTWARD_SALES", x.Customer, null, x.RawRice, 30, WeighSide.Tare, 8000m, 9500m);
 
         PendingDispatch dispatch = Assert.Single(await sales.ListPendingDispatchesAsync(h.Session));
@@ -179,7 +168,7 @@ public partial class SalesAccountsCmrTests
         await using TestHost h = await TestHost.StartAsync();
         SalesSetup x = await SalesSetupAsync(h);
         var sales = h.Get<SalesService>();
-        long wb = await WeighbridgeAsync(h);
+        long wb = await h.WeighbridgeAsync();
         await WeighAsync(h, wb, "TN01AB1234", "OUTWARD_SALES", x.Customer, null, x.RawRice, 30, WeighSide.Tare, 8000m, 9500m);
         long weighment = (await sales.ListPendingDispatchesAsync(h.Session)).Single().WeighmentId;
         SalesInvoice inv = await sales.SaveAsync(h.Session, Invoice(x, weighment, 30, 1500m));
@@ -234,7 +223,7 @@ public partial class SalesAccountsCmrTests
         await using TestHost h = await TestHost.StartAsync();
         SalesSetup x = await SalesSetupAsync(h);
         var sales = h.Get<SalesService>();
-        long wb = await WeighbridgeAsync(h);
+        long wb = await h.WeighbridgeAsync();
         await WeighAsync(h, wb, "TN01AB1234", "OUTWARD_SALES", x.Customer, null, x.RawRice, 30, WeighSide.Tare, 8000m, 9500m);
         long weighment = (await sales.ListPendingDispatchesAsync(h.Session)).Single().WeighmentId;
         long publicWeighment = (await WeighAsync(h, wb, "TN09ZZ0001", "OTHER", null, null, x.RawRice, 0, WeighSide.Gross, 9000m, 8000m)).WeighmentId!.Value;

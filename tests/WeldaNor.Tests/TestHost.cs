@@ -8,6 +8,7 @@ using WeldaNor.Services.Core;
 using WeldaNor.Services.Infrastructure;
 using WeldaNor.Services.Licensing;
 using WeldaNor.Services.Masters;
+using WeldaNor.Services.Weighing;
 
 namespace WeldaNor.Tests;
 
@@ -95,6 +96,19 @@ public sealed class TestHost : IAsyncDisposable
         Assert.Equal(LoginOutcome.Success, result.Outcome);
         return result.Session!;
     }
+
+    /// <summary>Saves a new master record from (column, value) pairs as the masters page does; its id.</summary>
+    public async Task<long> MasterAsync(string master, params (string Column, object? Value)[] values)
+    {
+        var record = new MasterRecord();
+        foreach (var (column, value) in values) record[column] = value;
+        return (await Get<MasterService>().SaveAsync(MasterCatalog.Get(master), Session, record)).Id;
+    }
+
+    /// <summary>Weighbridge WB1, simulated (no indicator), 100 kg to 60,000 kg.</summary>
+    public Task<long> WeighbridgeAsync()
+        => Get<WeighbridgeAdminService>().SaveAsync(Session, new WeighbridgeInfo(0, "WB1", "Main bridge", null, 9600, 8, "None", "One",
+            "AUTO", 3, 20m, 100m, 60_000m, Simulate: true, IsActive: true, 0));
 
     /// <summary>An activation key for this PC signed with the test's key; the defaults give a full year's licence.</summary>
     public string SignKey(string licenseId = "WN-TEST-0001", string product = "WELDANOR", MachineFingerprint? fingerprint = null,
