@@ -37,9 +37,7 @@ public partial class App : Application
         splash.Show();
         try
         {
-            // A --programdata folder overrides the default one, as for WeldaNorServer.
-            var at = Array.IndexOf(e.Args, "--programdata");
-            var paths = at >= 0 && at + 1 < e.Args.Length ? new AppPaths(e.Args[at + 1]) : new AppPaths();
+            var paths = new AppPaths();
             var config = AppConfig.TryLoad(paths);
             if (config is null)
             {

@@ -31,11 +31,12 @@ static async Task<int> RunAsync(string[] args)
     // Log before anything else can fail: a server that cannot answer is exactly
     // the case where there must be a trail.
     var config = AppConfig.TryLoad(paths);
-    // Without a config the log goes to the bootstrap folder. Once a day's file reaches 1 GiB,
+    // Without a config, or while its data folder is missing, the log goes to the bootstrap folder,
+    // so the log itself never creates a data folder that the check below refuses. Once a day's file reaches 1 GiB,
     // Serilog writes nothing more until the next day. Sixty daily files are kept.
     Log.Logger = new LoggerConfiguration()
         .MinimumLevel.Information()
-        .WriteTo.File(Path.Combine(config == null ? paths.BootstrapLogFolder : AppPaths.LogsFolder(config.DataRoot), "WeldaNorServer-.log"),
+        .WriteTo.File(Path.Combine(config == null || !Directory.Exists(config.DataRoot) ? paths.BootstrapLogFolder : AppPaths.LogsFolder(config.DataRoot), "WeldaNorServer-.log"),
             outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
             fileSizeLimitBytes: 1024L * 1024 * 1024, rollingInterval: RollingInterval.Day, retainedFileCountLimit: 60)
         .CreateLogger();

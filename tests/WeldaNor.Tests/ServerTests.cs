@@ -89,6 +89,26 @@ public class ServerTests
         Directory.Delete(root, recursive: true);
     }
 
+    [Fact]
+    public void TheServerRefusesAMissingDataRootWithoutCreatingIt()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "weldanor-test-" + Guid.NewGuid().ToString("N"));
+        var paths = new AppPaths(root);
+        string dataRoot = Path.Combine(root, "unplugged-drive");
+        new AppConfig { DeploymentMode = DeploymentMode.Server, DataRoot = dataRoot, ServerPort = FreePort() }.Save(paths);
+        for (int start = 0; start < 2; start++)
+        {
+            using Process server = StartServer(root);
+            bool exited = server.WaitForExit(60_000);
+            if (!exited) server.Kill(entireProcessTree: true);
+            Assert.True(exited);
+            Assert.Equal(1, server.ExitCode);
+        }
+        Assert.False(Directory.Exists(dataRoot));
+        Assert.NotEmpty(Directory.GetFiles(paths.BootstrapLogFolder));
+        Directory.Delete(root, recursive: true);
+    }
+
     /// <summary>Hands the sealed bytes straight to the server's endpoint; a null answer is the 403.</summary>
     private sealed class EndpointTransport(RpcEndpoint endpoint) : IRpcTransport
     {
