@@ -18,6 +18,7 @@ public abstract class IndicatorSourceBase : IIndicatorSource
     private readonly Func<DateTime> _now;
     private readonly StabilityDetector _stability;
     private readonly object _gate = new();
+    private readonly object _statusGate = new();
     private IndicatorReading? _last;
     private IndicatorStatus _lastReportedStatus;
 
@@ -90,12 +91,17 @@ public abstract class IndicatorSourceBase : IIndicatorSource
 
     public void RaiseStatusIfChanged()
     {
-        var status = Status;
-        // Only transitions are raised. The field starts at Disconnected, so an initial
-        // Disconnected is never announced.
-        if (status == _lastReportedStatus) return;
-        _lastReportedStatus = status;
-        StatusChanged?.Invoke(status);
+        // A data callback and a retry tick may call this at once; the lock keeps a transition
+        // from being raised twice or out of order.
+        lock (_statusGate)
+        {
+            var status = Status;
+            // Only transitions are raised. The field starts at Disconnected, so an initial
+            // Disconnected is never announced.
+            if (status == _lastReportedStatus) return;
+            _lastReportedStatus = status;
+            StatusChanged?.Invoke(status);
+        }
     }
 
     public CaptureCheck CheckCapture()

@@ -63,8 +63,8 @@ public sealed class SerialIndicatorSource : IndicatorSourceBase
         {
             // The _running check stops a timer tick that races Stop from reopening the port.
             if (!_running || _port?.IsOpen == true) return;
-            // A port object left over from a dropped connection is disposed before a new one is
-            // built.
+            // A port object left over from a dropped connection or a failed open is disposed
+            // before a new one is built.
             ClosePortLocked();
 
             if (string.IsNullOrWhiteSpace(Config.ComPort))
@@ -91,9 +91,11 @@ public sealed class SerialIndicatorSource : IndicatorSourceBase
                     Encoding = Encoding.Latin1,
                 };
                 // The handler is attached before Open, so no data arrives without a subscriber.
+                // The port is kept before Open, so one that fails to open is disposed on the
+                // next try or at Stop.
                 port.DataReceived += OnDataReceived;
-                port.Open();
                 _port = port;
+                port.Open();
                 LastError = null;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)

@@ -120,6 +120,9 @@ public partial class AccessAndMastersTests
         Assert.Equal("Unit name is required.", await Refused(new BranchInfo(0, "U3", " ", null, null, true, 0)));
 
         await companies.SaveBranchAsync(h.Session, new BranchInfo(u2, "U2", "Unit Two", null, null, false, 0));
+        await using (var c = await h.Get<SqliteConnectionFactory>().OpenAsync())
+            Assert.Contains("\"is_active\":1", await c.ExecuteScalarAsync<string>(
+                "SELECT old_json FROM audit_log WHERE table_name = 'branches' AND record_id = @u2 AND action = 'UPDATE'", new { u2 }));
         Assert.Equal("This unit was changed by someone else. Please reload and try again.",
             await Refused(new BranchInfo(u2, "U2", "Unit 2", null, null, true, 0)));
         Assert.Equal(["Unit One"], (await h.Get<AuthService>().GetActiveBranchesAsync()).Select(x => x.Name));
@@ -274,6 +277,16 @@ public partial class AccessAndMastersTests
         Assert.Null(await ScalarAsync<string?>(h, "SELECT fixed_tare_at_utc FROM vehicles WHERE id = @Id", new { v.Id }));
         Assert.Equal("Owner: the selected record is inactive.", (await Assert.ThrowsAsync<BusinessRuleException>(() =>
             masters.SaveAsync(vehicles, h.Session, Record(("number", "TS09UB0001"), ("vehicle_type", "LORRY"), ("owner_party_id", owner.Id))))).Message);
+    }
+
+    [Fact]
+    public async Task NoStarterItemIsSeededWhenTheCompanysOwnUnitsLackQuintal()
+    {
+        await using var h = await TestHost.StartAsync();
+        await using var c = await h.Get<SqliteConnectionFactory>().OpenAsync();
+        await c.ExecuteAsync("DELETE FROM items; DELETE FROM uoms WHERE code = 'QTL'");
+        await h.Get<MasterDefaultsService>().EnsureAsync(h.Session.CompanyId);
+        Assert.Equal(0, await c.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM items"));
     }
 
     // ---- C5 purchase defaults --------------------------------------------------------------

@@ -337,7 +337,7 @@ public partial class AccessAndMastersTests
         SessionInfo s = await NewUserSessionAsync(h, "gopal", role);
         Assert.Equal(["GATE.ENTRY", "STOCK.VIEW"], s.Permissions.Select(p => p.ToUpperInvariant()).Order());
         Assert.Equal("Gate and stock", (await admin.ListRolesAsync()).Single(r => r.Id == role).Name);
-        Assert.Equal(["UPDATE", "UPDATE"], await ActionsAsync(h, "roles", role));
+        Assert.Equal(["INSERT", "UPDATE"], await ActionsAsync(h, "roles", role));
     }
 
     [Fact]

@@ -197,6 +197,7 @@ public class CompanyService
         if (dup > 0)
             throw new BusinessRuleException("Unit code '" + code + "' already exists.");
         var id = b.Id;
+        object? before = null;
         if (b.Id == 0)
         {
             id = await conn.ExecuteScalarAsync<long>(
@@ -223,6 +224,10 @@ public class CompanyService
         }
         else
         {
+            // The before-image is read inside the same transaction so the audit entry matches the
+            // state being overwritten.
+            before = await conn.QuerySingleOrDefaultAsync(
+                "SELECT * FROM branches WHERE id = @id AND company_id = @cid", new { id, cid = s.CompanyId }, tx);
             // Filtering on company_id as well keeps a unit of another company from being updated
             // through a forged Id.
             var n = await conn.ExecuteAsync(
@@ -247,7 +252,7 @@ public class CompanyService
 
         // A new unit has no before-image. The normalized code is recorded instead of the one the
         // caller sent.
-        await this.audit.WriteAsync(uow, s.UserId, "branches", id, b.Id == 0 ? "INSERT" : "UPDATE", null, b with{Code = code
+        await this.audit.WriteAsync(uow, s.UserId, "branches", id, b.Id == 0 ? "INSERT" : "UPDATE", before, b with{Code = code
         });
         await uow.CommitAsync();
         return id;

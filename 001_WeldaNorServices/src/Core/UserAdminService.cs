@@ -200,6 +200,7 @@ WHERE id = @id AND row_version = @rv",
             "SELECT COUNT(*) FROM roles WHERE name = @name AND id <> @roleId", new { name, roleId }, tx);
         if (takenByOther > 0) throw new BusinessRuleException($"Role '{name}' already exists.");
 
+        string action = roleId == 0 ? "INSERT" : "UPDATE";
         if (roleId == 0)
         {
             roleId = await conn.ExecuteScalarAsync<long>(
@@ -223,7 +224,7 @@ WHERE id = @id AND row_version = @rv",
         foreach (string p in permissions.Distinct(StringComparer.OrdinalIgnoreCase))
             await conn.ExecuteAsync("INSERT INTO role_permissions (role_id, permission_code) VALUES (@roleId, @p)", new { roleId, p }, tx);
 
-        await _audit.WriteAsync(uow, s.UserId, "roles", roleId, "UPDATE", null, new { name, description, permissions });
+        await _audit.WriteAsync(uow, s.UserId, "roles", roleId, action, null, new { name, description, permissions });
         await uow.CommitAsync();
         return roleId;
     }

@@ -87,8 +87,8 @@ public sealed class MasterDefaultsService
                 "SELECT COUNT(*) FROM items WHERE company_id = @companyId", new { companyId }, tx) == 0)
         {
             // Units are seeded before items, so on a new company QTL and NOS exist here. If the
-            // operator already had units of their own, these lookups depend on those codes being
-            // present.
+            // operator already had units of their own that lack either code, no starter item is
+            // seeded, as it would point at no unit.
             var qtl = await conn.ExecuteScalarAsync<long>(
                 "SELECT id FROM uoms WHERE company_id = @companyId AND code = 'QTL'", new { companyId }, tx);
             var nos = await conn.ExecuteScalarAsync<long>(
@@ -105,6 +105,8 @@ public sealed class MasterDefaultsService
                 ("I00008", "FRK", "FRK", qtl),
                 ("I00009", "Gunny bags", "GUNNY", nos),
             ];
+            if (qtl == 0 || nos == 0)
+                starter = [];
             // Batch tracking is on for every starter item except gunny bags, which are stocked
             // only as a count.
             foreach (var (itemCode, itemName, category, uom) in starter)

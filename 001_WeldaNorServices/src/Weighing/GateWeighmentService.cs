@@ -361,11 +361,12 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
             // The row_version condition matches only if nobody changed the weighment since it was
             // read at the top of this method. The weighbridge of the second capture replaces the
             // one stored with the first.
-            await c.ExecuteAsync($"""
+            if (await c.ExecuteAsync($"""
                 UPDATE weighments SET {sideCol}_g = @grams, {sideCol}_at_utc = @now, {sideCol}_mode = @mode, net_g = @net, status = 'COMPLETED',
                     weighbridge_id = @WeighbridgeId, modified_by = @user, modified_at_utc = @now, row_version = row_version + 1
                 WHERE id = @id AND row_version = @rv
-                """, new { grams, now, mode, net = grossForNet - tareForNet, r.WeighbridgeId, user = s.UserId, id = w.Id, rv = w.RowVersion }, tx);
+                """, new { grams, now, mode, net = grossForNet - tareForNet, r.WeighbridgeId, user = s.UserId, id = w.Id, rv = w.RowVersion }, tx) == 0)
+                throw new BusinessRuleException("This weighment was changed by someone else. Please reload and try again.");
             // For the second capture, the reading and the audit attach to the existing weighment
             // id.
             readingId = w.Id;
@@ -424,10 +425,11 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
         // Net is rewritten only on a COMPLETED row. On a FIRST_DONE row one side is still null, so
         // newGross - newTare is null and the CASE keeps net_g as it is. The capture time columns
         // are left unchanged; only the value and mode change.
-        await c.ExecuteAsync($"""
+        if (await c.ExecuteAsync($"""
             UPDATE weighments SET {sideCol}_g = @grams, {sideCol}_mode = 'MANUAL', net_g = CASE WHEN status = 'COMPLETED' THEN @net ELSE net_g END,
                 modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id AND row_version = @rv
-            """, new { grams, net = newGross - newTare, user = s.UserId, now, id = w.Id, rv = w.RowVersion }, tx);
+            """, new { grams, net = newGross - newTare, user = s.UserId, now, id = w.Id, rv = w.RowVersion }, tx) == 0)
+            throw new BusinessRuleException("This weighment was changed by someone else. Please reload and try again.");
         // Each correction adds a CORRECTION reading. Together with the earlier readings and the
         // audit old/new values, the superseded weight stays on record.
         await c.ExecuteAsync(

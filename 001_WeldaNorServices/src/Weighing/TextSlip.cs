@@ -48,7 +48,7 @@ public static class TextSlip
                 lines.Add(new(part));
         lines.Add(new(rule));
 
-        lines.Add(new(Fit($"Weighbridge: {weighbridgeName}  Operator: {Ascii(operatorName)}", width)));
+        lines.Add(new(Fit($"Weighbridge: {Ascii(weighbridgeName)}  Operator: {Ascii(operatorName)}", width)));
         lines.Add(new(""));
         lines.Add(new(""));
         string sigLeft = "Driver signature", sigRight = "Operator signature";

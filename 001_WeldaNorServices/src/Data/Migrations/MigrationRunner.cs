@@ -78,9 +78,8 @@ public sealed class MigrationRunner
     /// status 'POSTED' / 'OPEN', row_version 0, zero quantities). Columns that are inserted NULL
     /// and filled in afterwards (companies.created_by, the documents' batch_id) are nullable.
     /// References to stock_batches from lot lines that outlive their document
-    /// (sales_line_lots, cmr_delivery_lots, milling_inputs, batch_lineage.parent_batch_id) and
-    /// items.base_uom_id carry no foreign key, because editing a milling batch deletes its output
-    /// lots and the default-masters seeding may write a unit id of 0.
+    /// (sales_line_lots, cmr_delivery_lots, milling_inputs, batch_lineage.parent_batch_id) carry no
+    /// foreign key, because editing a milling batch deletes its output lots.
     /// </remarks>
     private const string Version1 = """
         -- ---- Organisation and users --------------------------------------------------------
@@ -353,15 +352,13 @@ public sealed class MigrationRunner
             UNIQUE (company_id, name COLLATE NOCASE)
         );
 
-        -- base_uom_id has no foreign key: MasterDefaultsService stores 0 when the company's units
-        -- lack QTL / NOS, and a failing insert there would stop the server from starting.
         CREATE TABLE items (
             id              INTEGER PRIMARY KEY,
             company_id      INTEGER NOT NULL REFERENCES companies (id),
             code            TEXT    NOT NULL,
             name            TEXT    NOT NULL,
             category        TEXT    NOT NULL,
-            base_uom_id     INTEGER NOT NULL,
+            base_uom_id     INTEGER NOT NULL REFERENCES uoms (id),
             hsn_code        TEXT,
             tax_id          INTEGER REFERENCES taxes (id),
             track_batches   INTEGER NOT NULL DEFAULT 0,
