@@ -120,8 +120,8 @@ public static class SlipPrinter
             printer = dlg.PrintQueue.FullName;
         }
 
-        // With no name and no dialog, the Windows default queue is used.
-        printer ??= LocalPrintServer.GetDefaultPrintQueue().FullName;
+        // With a blank name and no dialog, the Windows default queue is used.
+        if (string.IsNullOrWhiteSpace(printer)) printer = LocalPrintServer.GetDefaultPrintQueue().FullName;
 
         // Invariant culture keeps AM/PM and the digits the same whatever the PC's locale.
         var lines = TextSlip.Build(

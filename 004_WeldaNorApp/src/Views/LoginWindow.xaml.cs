@@ -100,8 +100,9 @@ public partial class LoginWindow : FluentWindow
 
     private void PasswordBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        // Enter in the password box behaves like the Sign in button.
-        if (e.Key == Key.Enter)
+        // Enter in the password box behaves like the Sign in button, and is ignored while that
+        // button is disabled by a running login.
+        if (e.Key == Key.Enter && SignInButton.IsEnabled)
             SignIn_Click(sender, e);
     }
 

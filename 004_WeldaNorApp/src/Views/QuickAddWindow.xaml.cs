@@ -74,10 +74,11 @@ public partial class QuickAddWindow : Wpf.Ui.Controls.FluentWindow
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // The modifiers must be exactly Ctrl, so Ctrl+Shift+S does not save.
+        // The modifiers must be exactly Ctrl, so Ctrl+Shift+S does not save. A Save button
+        // disabled by a pending save is honoured here too.
         if (e.Key == Key.S && Keyboard.Modifiers == ModifierKeys.Control)
         {
-            Save_Click(sender, e);
+            if (SaveButton.IsEnabled) Save_Click(sender, e);
             e.Handled = true;
         }
         // Esc closes — but not while an open lookup dropdown still owns focus.

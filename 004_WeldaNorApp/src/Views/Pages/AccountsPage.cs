@@ -300,22 +300,30 @@ public partial class AccountsPage : UserControl
 
     private async void ShowOutstanding_Click(object sender, RoutedEventArgs e)
     {
-        // Grouped by party, Debit is shown as "To receive" and Credit as "To pay".
-        var rows = await _svc.BalancesAsync(_session, D(OAsOf), partiesOnly: true);
-        OutstandingGrid.ItemsSource = rows;
-        OutstandingTotal.Text = $"To receive ₹ {Money.FromRupees(rows.Sum(r => r.Debit))}   ·   To pay ₹ {Money.FromRupees(rows.Sum(r => r.Credit))}";
+        try
+        {
+            // Grouped by party, Debit is shown as "To receive" and Credit as "To pay".
+            var rows = await _svc.BalancesAsync(_session, D(OAsOf), partiesOnly: true);
+            OutstandingGrid.ItemsSource = rows;
+            OutstandingTotal.Text = $"To receive ₹ {Money.FromRupees(rows.Sum(r => r.Debit))}   ·   To pay ₹ {Money.FromRupees(rows.Sum(r => r.Credit))}";
+        }
+        catch (BusinessRuleException ex) { Notify.Error(ex.Message); }
     }
 
     private async void ShowTrial_Click(object sender, RoutedEventArgs e)
     {
-        var rows = await _svc.BalancesAsync(_session, D(TAsOf), partiesOnly: false);
-        TrialGrid.ItemsSource = rows;
-        var debit = rows.Sum(r => r.Debit);
-        var credit = rows.Sum(r => r.Credit);
-        // Balanced only when the totals match exactly. Otherwise the absolute gap is shown, e.g.
-        // 10,000 vs 9,750 gives 250.00.
-        TrialTotal.Text = $"Total debit ₹ {Money.FromRupees(debit)}   ·   Total credit ₹ {Money.FromRupees(credit)}" +
-                         (debit == credit ? "   ·   balanced" : $"   ·   difference ₹ {Money.FromRupees(Math.Abs(debit - credit))} (check opening balances)");
+        try
+        {
+            var rows = await _svc.BalancesAsync(_session, D(TAsOf), partiesOnly: false);
+            TrialGrid.ItemsSource = rows;
+            var debit = rows.Sum(r => r.Debit);
+            var credit = rows.Sum(r => r.Credit);
+            // Balanced only when the totals match exactly. Otherwise the absolute gap is shown, e.g.
+            // 10,000 vs 9,750 gives 250.00.
+            TrialTotal.Text = $"Total debit ₹ {Money.FromRupees(debit)}   ·   Total credit ₹ {Money.FromRupees(credit)}" +
+                             (debit == credit ? "   ·   balanced" : $"   ·   difference ₹ {Money.FromRupees(Math.Abs(debit - credit))} (check opening balances)");
+        }
+        catch (BusinessRuleException ex) { Notify.Error(ex.Message); }
     }
 
     private async void BalanceGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)

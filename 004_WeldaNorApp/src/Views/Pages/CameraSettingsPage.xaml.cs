@@ -231,6 +231,8 @@ public partial class CameraSettingsPage : UserControl
         {
             if (_hub.Vlc == null) throw new BusinessRuleException("Camera engine could not start on this PC: " + _hub.Error);
             var c = await FormConnectionAsync();
+            // A second click during the password lookup has started a wall already; keep that one.
+            if (_live != null) return;
             _live = new CameraWall(_hub);
             LiveHost.Content = _live;
             _live.Start(new[] { c });

@@ -121,8 +121,9 @@ public partial class CmrPage : UserControl
         TDeliveredSub.Text = $"{s.Acks} ACKs · {s.PercentDelivered:0.##} %";
         TBalance.Text = $"{s.RiceBalanceKg / 100m:#,##0.00} qtl";
         TGunny.Text = s.GunnyBalance.ToString("#,##0", Inv);
-        // A doc shown from a grid survives the refresh, and only an empty sheet is reset.
-        if (_editing is null) NewEntry(keepMode: true);   // a fresh sheet — not the one just saved
+        // A doc shown from a grid survives the refresh only while its season stays selected; an
+        // empty sheet or a doc of another season is reset.
+        if (_editing is null || _editing.SeasonId != season.Id) NewEntry(keepMode: true);   // a fresh sheet — not the one just saved
     }
 
     /// <summary>

@@ -128,8 +128,9 @@ public partial class MastersPage : UserControl
         CountText.Text = $"{table.Rows.Count} of {_records.Count} records";
 
         // The flag is already cleared here on purpose. Reselecting fires Grid_SelectionChanged,
-        // which reopens the editor on the reloaded record. If the record is filtered out, nothing
-        // is selected.
+        // which reopens the editor on the reloaded record; a search reselects the record already
+        // open, which stays as it is with its unsaved edits. If the record is filtered out,
+        // nothing is selected.
         if (selectId is { } id) {
             var row = table.DefaultView.Cast<DataRowView>().FirstOrDefault(r => (long)r["id"] == id);
             if (row is not null) {
@@ -171,7 +172,8 @@ public partial class MastersPage : UserControl
     {
         if (_suppressGridSelection || RecordsGrid.SelectedItem is not DataRowView row) return;
         var id = (long)row["id"];
-        ShowEditor(_records.FirstOrDefault(r => r.Id == id));
+        var record = _records.FirstOrDefault(r => r.Id == id);
+        if (!ReferenceEquals(record, _current)) ShowEditor(record);
     }
 
     private void ShowEditor(MasterRecord? record)
@@ -225,7 +227,8 @@ public partial class MastersPage : UserControl
 
     private async void Save_Click(object sender, RoutedEventArgs e)
     {
-        if (_def is null || _current is null || !_canEdit) return;
+        // Ctrl+S calls this directly, so a Save button disabled by a pending save is honoured here.
+        if (_def is null || _current is null || !_canEdit || !SaveButton.IsEnabled) return;
         ErrorText.Text = "";
         // Only identity, row version and active flag come from the loaded record. Everything else
         // comes from the form, and Id 0 makes this an insert.

@@ -387,6 +387,7 @@ public partial class MillingPage : UserControl
             NewBatch();
         }
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Serilog.Log.Error(ex, "Milling cancel failed"); ErrorText.Text = "Unexpected error: " + ex.Message; }
     }
 
     private void Page_PreviewKeyDown(object sender, KeyEventArgs e)

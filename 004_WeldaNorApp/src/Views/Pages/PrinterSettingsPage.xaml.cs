@@ -52,7 +52,10 @@ public partial class PrinterSettingsPage : UserControl
     private void RefreshPrinters()
     {
         var sel = EPrinter.SelectedItem as string;
-        EPrinter.ItemsSource = SlipPrinter.InstalledPrinters().Prepend(DefaultPrinter).ToList();
+        var items = SlipPrinter.InstalledPrinters().Prepend(DefaultPrinter).ToList();
+        // Keep the chosen printer selectable even when it is unplugged now.
+        if (sel is not null && !items.Contains(sel)) items.Add(sel);
+        EPrinter.ItemsSource = items;
         EPrinter.SelectedItem = sel ?? DefaultPrinter;
     }
 

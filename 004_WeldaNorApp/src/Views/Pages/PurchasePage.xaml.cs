@@ -187,7 +187,17 @@ public partial class PurchasePage : UserControl
     }
 
     private async void ShowBills_Click(object sender, RoutedEventArgs e)
-        => await ReloadBillsAsync();
+    {
+        try
+        {
+            await ReloadBillsAsync();
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(ex, "Purchase bill list failed");
+            Notify.Error(ex.Message, "Please check");
+        }
+    }
 
     public sealed record PendingItem(PendingWeighment W)
     {
@@ -613,6 +623,11 @@ public partial class PurchasePage : UserControl
         catch (BusinessRuleException ex)
         {
             Notify.Error(ex.Message, "Not cancelled");
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(ex, "Purchase bill cancel failed");
+            CalcError.Text = "Unexpected error: " + ex.Message;
         }
     }
 

@@ -28,21 +28,25 @@ public partial class PurchaseSettingsPage : UserControl
 
         Loaded += async (_, _) =>
         {
-            var godowns = (await App.Services.GetRequiredService<MasterService>().LookupAsync("godowns", _session))
-                .Where(g => g.IsActive).ToList();
-            // The "—" entry has Id 0 and stands for no godown; Save maps it back to null.
-            EGodown.ItemsSource = godowns.Prepend(new LookupItem(0, "—", true)).ToList();  // 0 = none
+            try
+            {
+                var godowns = (await App.Services.GetRequiredService<MasterService>().LookupAsync("godowns", _session))
+                    .Where(g => g.IsActive).ToList();
+                // The "—" entry has Id 0 and stands for no godown; Save maps it back to null.
+                EGodown.ItemsSource = godowns.Prepend(new LookupItem(0, "—", true)).ToList();  // 0 = none
 
-            var d = await _svc.GetDefaultsAsync(_session);
-            EStd.Text = d.StdMoisturePercent.ToString("0.##", Inv);
-            EFactor.Text = d.MoistureFactorKg.ToString("0.###", Inv);
-            EBag.Text = d.BagTareKg.ToString("0.###", Inv);
-            ETharugu.Text = d.TharuguKg.ToString("0.###", Inv);
-            EBasis.SelectedValue = d.TharuguBasis;
-            EHamali.Text = d.HamaliPerBag.ToString("0.##", Inv);
-            // A zero rate shows as a blank box, and Dec reads a blank box back as 0.
-            ERate.Text = d.RatePerQtl == 0 ? "" : d.RatePerQtl.ToString("0.##", Inv);
-            EGodown.SelectedValue = d.GodownId ?? 0;
+                var d = await _svc.GetDefaultsAsync(_session);
+                EStd.Text = d.StdMoisturePercent.ToString("0.##", Inv);
+                EFactor.Text = d.MoistureFactorKg.ToString("0.###", Inv);
+                EBag.Text = d.BagTareKg.ToString("0.###", Inv);
+                ETharugu.Text = d.TharuguKg.ToString("0.###", Inv);
+                EBasis.SelectedValue = d.TharuguBasis;
+                EHamali.Text = d.HamaliPerBag.ToString("0.##", Inv);
+                // A zero rate shows as a blank box, and Dec reads a blank box back as 0.
+                ERate.Text = d.RatePerQtl == 0 ? "" : d.RatePerQtl.ToString("0.##", Inv);
+                EGodown.SelectedValue = d.GodownId ?? 0;
+            }
+            catch (Exception ex) { Log.Error(ex, "Purchase settings load"); Notify.Error(ex.Message); }
         };
     }
 
@@ -71,5 +75,6 @@ public partial class PurchaseSettingsPage : UserControl
             Notify.Success("Purchase defaults saved.", "Saved");
         }
         catch (BusinessRuleException ex) { ErrorText.Text = ex.Message; }
+        catch (Exception ex) { Log.Error(ex, "Purchase defaults save failed"); ErrorText.Text = "Unexpected error: " + ex.Message; }
     }
 }

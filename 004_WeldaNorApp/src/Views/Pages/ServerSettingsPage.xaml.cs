@@ -35,10 +35,11 @@ public partial class ServerSettingsPage : UserControl
         Loaded += (_, _) => Refresh();
     }
 
-    /// <summary>Re-reads the current mode and service state.</summary>
-    private void Refresh()
+    /// <summary>Re-reads the current mode and service state. keepError leaves the error of the
+    /// action just run on screen.</summary>
+    private void Refresh(bool keepError = false)
     {
-        ErrorText.Text = "";
+        if (!keepError) ErrorText.Text = "";
 
         var mode = _config.DeploymentMode;
 
@@ -179,6 +180,7 @@ public partial class ServerSettingsPage : UserControl
     /// <summary>Runs the server exe elevated (UAC prompt) and waits for it.</summary>
     private bool RunElevated(string file, string arguments)
     {
+        ErrorText.Text = "";
         try
         {
             // Verb "runas" needs UseShellExecute = true, which also rules out redirecting output.
@@ -212,7 +214,7 @@ public partial class ServerSettingsPage : UserControl
         }
 
         RunElevated(exe, "install");
-        Refresh();
+        Refresh(keepError: true);
         // The success notice depends on the state sc.exe reports afterwards, not on the
         // installer's exit code.
         if (ServiceState() == "RUNNING")
@@ -225,7 +227,7 @@ public partial class ServerSettingsPage : UserControl
         // still gets started after the 3-second pause.
         RunElevated("cmd.exe",
             $"/c sc stop {ServiceName} & timeout /t 3 /nobreak >nul & sc start {ServiceName}");
-        Refresh();
+        Refresh(keepError: true);
     }
 
     private async void Remove_Click(object sender, RoutedEventArgs e)
@@ -240,7 +242,7 @@ public partial class ServerSettingsPage : UserControl
         else
             RunElevated("cmd.exe", $"/c sc stop {ServiceName} & sc delete {ServiceName}");
 
-        Refresh();
+        Refresh(keepError: true);
     }
 
     private void CopyCode_Click(object sender, RoutedEventArgs e)
@@ -284,7 +286,13 @@ public partial class ServerSettingsPage : UserControl
             if (ServiceState() != null)
             {
                 var exe = ServerExe();
-                if (exe != null) RunElevated(exe, "uninstall");
+                // A declined prompt or a failed uninstall leaves the service running, so the mode
+                // stays Server and the app does not restart.
+                if (exe != null && !RunElevated(exe, "uninstall"))
+                {
+                    ErrorText.Text = (ErrorText.Text + " The server service was not removed, so the mode was not changed.").Trim();
+                    return;
+                }
             }
         }
 

@@ -263,12 +263,12 @@ public partial class StockPage : UserControl
         public string StatusText => Row.Status == "POSTED" ? "" : "Cancelled";
     }
 
-    /// <summary>Enter on the page clears the opening-stock form, unless a drop-down is open or the
+    /// <summary>Esc on the page clears the opening-stock form, unless a drop-down is open or the
     /// form is out of reach.</summary>
     private void Page_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Enter) return;
-        // Enter in an open drop-down picks the item instead.
+        if (e.Key != Key.Escape) return;
+        // Esc in an open drop-down closes it instead.
         if (e.OriginalSource is ComboBox cb && cb.IsDropDownOpen) return;
         if (FormCard.IsVisible) { Clear_Click(sender, e); e.Handled = true; }
     }

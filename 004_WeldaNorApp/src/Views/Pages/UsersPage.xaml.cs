@@ -193,8 +193,11 @@ public partial class UsersPage : UserControl
         SaveRoleButton.IsEnabled = !locked;
 
         RPermissions.Children.Clear();
-        // Permissions are fetched again each time a role is shown.
-        foreach (var group in (await _admin.ListPermissionsAsync()).GroupBy(p => p.Module))
+        // Permissions are fetched again each time a role is shown. A fetch that another role's
+        // selection overtook adds nothing.
+        var permissions = await _admin.ListPermissionsAsync();
+        if (!ReferenceEquals(_editingRole, r)) return;
+        foreach (var group in permissions.GroupBy(p => p.Module))
         {
             RPermissions.Children.Add(new TextBlock
             {

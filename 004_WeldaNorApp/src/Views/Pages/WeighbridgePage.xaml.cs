@@ -42,8 +42,9 @@ public partial class WeighbridgePage : UserControl
             .ToList();
         _timer.Tick += (_, _) => UpdateLive();
         Loaded += async (_, _) => await InitAsync();
-        // The indicator source and cameras are released when the page leaves the screen.
-        Unloaded += (_, _) => { CloseSource(); _cameras.Stop(); };
+        // The indicator source and cameras are released and the live timer stopped when the page
+        // leaves the screen; InitAsync starts the timer again when it is loaded again.
+        Unloaded += (_, _) => { _timer.Stop(); CloseSource(); _cameras.Stop(); };
         CameraHost.Content = _cameras;
         NewGateInButton.IsEnabled = _session.Has("GATE.ENTRY");
         // one-screen create: "+" on each dropdown while you are weighing
