@@ -1,16 +1,16 @@
 namespace WeldaNor.Domain;
 
-/// <summary>How this installation is registered. Set once at first run; the data-directory
-/// setting is only offered in <see cref="Client" /> mode.</summary>
+/// <summary>How this installation runs. Set at first run; the data folder is chosen in
+/// <see cref="Standalone" /> and <see cref="Server" /> mode, the server's address in <see cref="Client" /> mode.</summary>
 public enum DeploymentMode
 {
     /// <summary>One PC, data files on that PC. The default — simple-format users pick this.</summary>
     Standalone,
 
-    /// <summary>Data files live on a shared Windows folder (a Samba mount); every seat reaches
-    /// that same folder over its network.</summary>
+    /// <summary>Data files on this PC; other PCs connect to it through the WeldaNorServer
+    /// service.</summary>
     Server,
 
-    /// <summary>This seat points at a data folder chosen during setup.</summary>
+    /// <summary>This PC uses the data on a server PC, reached by its address and pairing code.</summary>
     Client,
 }

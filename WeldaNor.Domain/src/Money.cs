@@ -13,7 +13,7 @@ public readonly record struct Money(long Paise) : IComparable<Money>
 
     private static readonly CultureInfo IndianCulture = CultureInfo.GetCultureInfo("en-IN");
 
-    public decimal Rupees => (decimal)Paise / 100m;
+    public decimal Rupees => Paise / 100m;
 
     public static Money FromRupees(decimal rupees)
     {
@@ -44,7 +44,7 @@ public readonly record struct Money(long Paise) : IComparable<Money>
     {
         // For example, 150 points of ₹33.33 is 3333 × 0.015 = 49.995 paise, which rounds to 50
         // paise.
-        return MultiplyBy((decimal)rate.Value / 10_000m);
+        return MultiplyBy(rate.Value / 10_000m);
     }
 
     public static Money operator +(Money a, Money b)

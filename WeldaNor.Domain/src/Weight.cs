@@ -23,12 +23,12 @@ public readonly record struct Weight(long Grams) : IComparable<Weight>
     public static Weight FromKg(decimal kg)
     {
         // Input finer than a gram is rounded, so 1.0005 kg becomes 1001 g.
-        return new Weight((long)Math.Round(kg * 1000m, 0, MidpointRounding.AwayFromZero));
+        return new Weight((long)Math.Round(kg * GramsPerKg, 0, MidpointRounding.AwayFromZero));
     }
 
     public static Weight FromQuintals(decimal quintals)
     {
-        return new Weight((long)Math.Round(quintals * 100_000m, 0, MidpointRounding.AwayFromZero));
+        return new Weight((long)Math.Round(quintals * GramsPerQuintal, 0, MidpointRounding.AwayFromZero));
     }
 
     /// <summary>
