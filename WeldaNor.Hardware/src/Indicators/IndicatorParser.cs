@@ -115,7 +115,7 @@ public sealed partial class IndicatorParser
             // one starts.
             var next = text.IndexOf(Stx, start + 1);
             if (next < 0) break; // packet still in progress
-            var packet = text.Substring(start + 1, next - start - 1).Trim(['\x03', '\r', '\n', ' ']);
+            var packet = text.Substring(start + 1, next - start - 1).Trim([Etx, '\r', '\n', ' ']);
             if (packet.Length > 0)
             {
                 var parsed = ParsePacket(packet);
@@ -152,7 +152,7 @@ public sealed partial class IndicatorParser
             var newline = text.IndexOfAny(['\r', '\n'], consumed);
             if (newline < 0) break;
             // STX and ETX are trimmed so framed lines still parse.
-            var line = text[consumed..newline].Trim(['\x02', '\x03', ' ']);
+            var line = text[consumed..newline].Trim([Stx, Etx, ' ']);
             consumed = newline + 1;
             if (line.Length == 0) continue; // skip blanks like "\r\n" repeats
             var parsed = ParsePacket(line);
