@@ -228,14 +228,14 @@ public class CmrService(SqliteConnectionFactory db, NumberingService numbering, 
               + "       d.item_id, i.name, d.variety_id, v.name, d.bags, d.qty_g, NULL, NULL, d.remarks, d.cancel_reason, d.row_version\n"
               + "FROM cmr_deliveries d";
         var rows = await c.QueryAsync<(long Id, string No, string Date, long SeasonId, string Status,
-            string? TruckSheetNo, string? Centre, string? VehicleNumber, long GodownId,
+            string? Reference, string? Place, string? VehicleNumber, long GodownId,
             string GodownName, long ItemId, string ItemName, long? VarietyId, string? VarietyName,
             long Bags, long Grams, long? WeighmentId, string? WeighmentSlip, string? Remarks,
             string? CancelReason, long RowVersion)>(
             head + " JOIN godowns g ON g.id = d.godown_id JOIN items i ON i.id = d.item_id LEFT JOIN varieties v ON v.id = d.variety_id"
             + " WHERE d.season_id = @seasonId ORDER BY d.id DESC", new { seasonId });
         return rows.Select(r => new CmrDocRow(r.Id, kind, r.No, r.Date, r.SeasonId, r.Status,
-            r.TruckSheetNo, r.Centre, r.VehicleNumber, r.GodownId, r.GodownName, r.ItemId, r.ItemName,
+            r.Reference, r.Place, r.VehicleNumber, r.GodownId, r.GodownName, r.ItemId, r.ItemName,
             r.VarietyId, r.VarietyName, (int)r.Bags, new Weight(r.Grams).Kg, r.WeighmentId,
             r.WeighmentSlip, r.Remarks, r.CancelReason, r.RowVersion)).ToList();
     }
@@ -383,8 +383,7 @@ public class CmrService(SqliteConnectionFactory db, NumberingService numbering, 
         else
         {
             // Without a weighment, the typed kg must come to more than zero grams.
-            var w = Weight.FromKg(r.Kg);
-            grams = w.Grams;
+            grams = Weight.FromKg(r.Kg).Grams;
             if (grams <= 0)
             {
                 throw new BusinessRuleException("Enter the paddy weight in kg.");
@@ -489,8 +488,7 @@ public class CmrService(SqliteConnectionFactory db, NumberingService numbering, 
     {
         DocHelpers.Require(s, EntryPermission);
         license.EnsureTransactionsAllowed();
-        var w = Weight.FromKg(r.Kg);
-        var grams = w.Grams;
+        var grams = Weight.FromKg(r.Kg).Grams;
         // The rule is checked on grams, the stored value, not on the typed kg.
         if (grams <= 0)
         {
@@ -523,11 +521,11 @@ public class CmrService(SqliteConnectionFactory db, NumberingService numbering, 
         string no, date;
         if (r.Id == 0)
         {
-            var delivery = clock.Today;
-            (fyId, var fyLabel) = await DocHelpers.FyForAsync(c, tx, s.CompanyId, delivery);
+            var today = clock.Today;
+            (fyId, var fyLabel) = await DocHelpers.FyForAsync(c, tx, s.CompanyId, today);
             await numbering.EnsureSeriesAsync(uow, s.BranchId, fyId, "CMR_DELIVERY", "CD/" + fyLabel + "/", 5);
             no = await numbering.NextAsync(uow, s.BranchId, fyId, "CMR_DELIVERY");
-            date = DbFormat.Date(delivery);
+            date = DbFormat.Date(today);
             id = await c.ExecuteScalarAsync<long>(
                 "INSERT INTO cmr_deliveries (branch_id, fy_id, delivery_no, delivery_date, season_id, ack_no, depot, vehicle_number, godown_id, item_id, variety_id,\n    bags, qty_g, remarks, created_by, created_at_utc)\n"
                 + "VALUES (@b, @fyId, @no, @date, @SeasonId, @ack, @depot, @vehicle, @GodownId, @ItemId, @VarietyId, @Bags, @grams, @remarks, @user, @now) RETURNING id",

@@ -50,11 +50,11 @@ public class CompanyService
             throw new BusinessRuleException("Company name is required.");
         // Check throws a BusinessRuleException on invalid input and returns the normalized value
         // otherwise.
-        var gstin = (string)CompanyService.Check(new MasterField("gstin", "GSTIN", FieldKind.Gstin), info.Gstin)!;
-        var pan = (string)CompanyService.Check(new MasterField("pan", "PAN", FieldKind.Pan), info.Pan)!;
-        var phone = (string)CompanyService.Check(new MasterField("phone", "Phone", FieldKind.Phone), info.Phone)!;
-        var email = (string)CompanyService.Check(new MasterField("email", "Email", FieldKind.Email), info.Email)!;
-        var stateCode = (string)CompanyService.Check(new MasterField("state_code", "State code", FieldKind.Code) { MaxLength = 2 }, info.StateCode)!;
+        var gstin = CompanyService.Check(new MasterField("gstin", "GSTIN", FieldKind.Gstin), info.Gstin)!;
+        var pan = CompanyService.Check(new MasterField("pan", "PAN", FieldKind.Pan), info.Pan)!;
+        var phone = CompanyService.Check(new MasterField("phone", "Phone", FieldKind.Phone), info.Phone)!;
+        var email = CompanyService.Check(new MasterField("email", "Email", FieldKind.Email), info.Email)!;
+        var stateCode = CompanyService.Check(new MasterField("state_code", "State code", FieldKind.Code) { MaxLength = 2 }, info.StateCode)!;
         await using var uow = await UnitOfWork.BeginAsync(db);
         // The before-image is read inside the same transaction so the audit entry matches the
         // state being overwritten.
@@ -172,10 +172,10 @@ public class CompanyService
     public virtual async Task<long> SaveBranchAsync(SessionInfo s, BranchInfo b)
     {
         CompanyService.Require(s);
-        var code = (string)CompanyService.Check(new MasterField("code", "Unit code", FieldKind.Code) { Required = true, MaxLength = 10 }, b.Code)!;
+        var code = CompanyService.Check(new MasterField("code", "Unit code", FieldKind.Code) { Required = true, MaxLength = 10 }, b.Code)!;
         if (string.IsNullOrWhiteSpace(b.Name))
             throw new BusinessRuleException("Unit name is required.");
-        var gstin = (string?)CompanyService.Check(new MasterField("gstin", "GSTIN", FieldKind.Gstin), b.Gstin);
+        var gstin = CompanyService.Check(new MasterField("gstin", "GSTIN", FieldKind.Gstin), b.Gstin);
         // This is checked before the transaction so no database work is done for a request that is
         // always rejected.
         if (b.Id == s.BranchId && !b.IsActive)

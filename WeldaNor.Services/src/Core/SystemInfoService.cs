@@ -27,7 +27,7 @@ public class SystemInfoService
         var version = await runner.CurrentVersionAsync();
         // This gives major.minor.build, e.g. "1.4.2", or an empty string when the assembly has no
         // version.
-        var asm = typeof(SystemInfoService).Assembly.GetName().Version?.ToString(3) ?? "";
-        return new SystemInfo(version, _config.DeploymentMode, Environment.MachineName, _config.DataRoot, asm);
+        var appVersion = typeof(SystemInfoService).Assembly.GetName().Version?.ToString(3) ?? "";
+        return new SystemInfo(version, _config.DeploymentMode, Environment.MachineName, _config.DataRoot, appVersion);
     }
 }

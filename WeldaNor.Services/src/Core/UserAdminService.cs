@@ -168,7 +168,7 @@ WHERE id = @id AND row_version = @rv",
         // Demoting or disabling the last active administrator is refused.
         if (await conn.ExecuteScalarAsync<long>(
             @"SELECT COUNT(*) FROM users x JOIN user_roles ur ON ur.user_id = x.id WHERE ur.role_id = @admin AND x.is_active = 1",
-            new { admin = (long)AdministratorRoleId }, tx) == 0)
+            new { admin = AdministratorRoleId }, tx) == 0)
             throw new BusinessRuleException("At least one active user must keep the Administrator role.");
 
         await _audit.WriteAsync(uow, s.UserId, "users", id, u.Id == 0 ? "INSERT" : "UPDATE", before,

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using WeldaNor.Domain;
+using WeldaNor.Services.Remote;
 
 namespace WeldaNor.Services.Infrastructure;
 
@@ -16,7 +17,7 @@ public sealed class AppConfig
     /// <summary>Data folder (Standalone and Server).</summary>
     public string DataRoot { get; set; } = "";
     /// <summary>The port the server listens on and a client calls.</summary>
-    public int ServerPort { get; set; } = 47600;
+    public int ServerPort { get; set; } = HttpRpcTransport.DefaultPort;
     /// <summary>Client: the server's address, e.g. http://192.168.1.10:47600.</summary>
     public string? ServerAddress { get; set; }
     /// <summary>Client: the server's pairing code.</summary>

@@ -143,17 +143,17 @@ public static class MasterCatalog
                 // A missing `OldDb`, or a missing column in it, means "no previous value".
                 var oldValue = ctx.OldDb != null && ctx.OldDb.TryGetValue("fixed_tare_g", out var old) ? old : null;
                 // A column missing from NewDb reads as null, the same as a cleared value.
-                ctx.NewDb.TryGetValue("fixed_tare_g", out var now);
+                ctx.NewDb.TryGetValue("fixed_tare_g", out var newValue);
                 // The values are compared as strings so that the same number boxed as int, long or
                 // decimal, or read back as text, does not count as a change. Convert.ToString
                 // turns null into an empty string, so a value that was null and is still null
                 // stamps nothing.
-                if (!Equals(Convert.ToString(oldValue), Convert.ToString(now)))
+                if (!Equals(Convert.ToString(oldValue), Convert.ToString(newValue)))
                 {
                     // Clearing the tare also clears its capture time. Setting or changing it
                     // records the save time, so the stamp always belongs to the current tare
                     // value.
-                    ctx.NewDb["fixed_tare_at_utc"] = now == null ? null : DbFormat.Utc(ctx.UtcNow);
+                    ctx.NewDb["fixed_tare_at_utc"] = newValue == null ? null : DbFormat.Utc(ctx.UtcNow);
                 }
             },
         },

@@ -1,5 +1,6 @@
 using Dapper;
 using WeldaNor.Data;
+using WeldaNor.Domain;
 using WeldaNor.Services.Infrastructure;
 
 namespace WeldaNor.Services.Masters;
@@ -56,9 +57,9 @@ public sealed class MasterDefaultsService
             // BAG and NOS are counts, so they have no weight.
             foreach (var (code, name, grams) in new (string, string, long?)[]
             {
-                ("KG", "Kilogram", 1000L),
-                ("QTL", "Quintal", 100000L),
-                ("MT", "Metric tonne", 1000000L),
+                ("KG", "Kilogram", Weight.GramsPerKg),
+                ("QTL", "Quintal", Weight.GramsPerQuintal),
+                ("MT", "Metric tonne", Weight.GramsPerTonne),
                 ("BAG", "Bag", null),
                 ("NOS", "Numbers", null),
             })

@@ -6,7 +6,7 @@ namespace WeldaNor.Services.Masters;
 public sealed record ChoiceOption(string Value, string Label);
 
 /// <summary>
-/// The secondary table of a <see cref="FieldKind.MultiValue"/> field (e.g.
+/// The secondary table of a <see cref="FieldKind.MultiChoice"/> field (e.g.
 /// <c>item_barcodes</c>): a multi-value sub-collection saved and read alongside
 /// the parent master. Carries no <c>company_id</c>/<c>branch_id</c>, so its rows
 /// are reached only through the parent.
@@ -43,7 +43,7 @@ public sealed record MasterField(string Column, string Label, FieldKind Kind)
 	public string? LookupMaster { get; init; }
 
 	/// <summary>
-	/// The secondary table when <see cref="Kind"/> is <see cref="FieldKind.MultiValue"/>;
+	/// The secondary table when <see cref="Kind"/> is <see cref="FieldKind.MultiChoice"/>;
 	/// <c>null</c> otherwise.
 	/// </summary>
 	public ChildTable? Child { get; init; }

@@ -4,7 +4,6 @@ using WeldaNor.Data;
 using WeldaNor.Domain;
 using WeldaNor.Services.Core;
 using WeldaNor.Services.Infrastructure;
-using WeightModel = WeldaNor.Domain.Weight;
 
 namespace WeldaNor.Services.Milling;
 
@@ -139,7 +138,7 @@ public class MillingService
         // and the bag balance can still fall below zero.
         return rows.Select(r => new AvailableLot(r.BatchId, r.BatchNo, r.GodownId, r.GodownName, r.ItemId,
             r.ItemName, r.VarietyId, r.VarietyName, (int)Math.Max(0, r.Bags),
-            new WeightModel(r.Balance).Kg)).ToList();
+            new Weight(r.Balance).Kg)).ToList();
     }
 
     /// <summary>Items a milling run can yield, ordered by name.</summary>
@@ -203,11 +202,11 @@ public class MillingService
             WHERE mo.milling_batch_id = @id ORDER BY mo.id
             """, new { id }, tx);
         return new MillingBatch(b.Id, b.BatchNo, b.Date, b.Process, b.MachineId, b.MachineName,
-            new WeightModel(b.InG).Kg, new WeightModel(b.OutG).Kg, b.Status, b.Remarks, b.Cancel, b.RowVersion,
+            new Weight(b.InG).Kg, new Weight(b.OutG).Kg, b.Status, b.Remarks, b.Cancel, b.RowVersion,
             inputs.Select(i => new MillingInputRow(i.BatchId, i.BatchNo, i.GodownId, i.GodownName, i.Item, i.Variety,
-                new WeightModel(i.G).Kg, (int)i.Bags)).ToList(),
+                new Weight(i.G).Kg, (int)i.Bags)).ToList(),
             outputs.Select(o => new MillingOutputRow(o.ItemId, o.Item, o.Category, o.VarietyId, o.Variety,
-                o.GodownId, o.Godown, new WeightModel(o.G).Kg, (int)o.Bags, o.Lot)).ToList());
+                o.GodownId, o.Godown, new Weight(o.G).Kg, (int)o.Bags, o.Lot)).ToList());
     }
 
     /// <summary>
@@ -235,13 +234,13 @@ public class MillingService
             throw new BusinessRuleException("The same lot is added twice. Enter it once with the total quantity.");
 
         // These gram lists are indexed in step with r.Inputs and r.Outputs.
-        var inG = r.Inputs.Select(i => WeightModel.FromKg(i.Kg).Grams).ToList();
-        var outG = r.Outputs.Select(o => WeightModel.FromKg(o.Kg).Grams).ToList();
+        var inG = r.Inputs.Select(i => Weight.FromKg(i.Kg).Grams).ToList();
+        var outG = r.Outputs.Select(o => Weight.FromKg(o.Kg).Grams).ToList();
         // Output may weigh less than the paddy, to allow for milling loss, but never more. The
         // comparison is made in whole grams after converting from kg.
         if (outG.Sum() > inG.Sum())
             throw new BusinessRuleException(
-                $"Output ({new WeightModel(outG.Sum())}) is more than the paddy milled ({new WeightModel(inG.Sum())}). Check the quantities.");
+                $"Output ({new Weight(outG.Sum())}) is more than the paddy milled ({new Weight(inG.Sum())}). Check the quantities.");
 
         await using var uow = await UnitOfWork.BeginAsync(_db);
         var c = uow.Connection;
@@ -277,7 +276,7 @@ public class MillingService
                 new { line.BatchId, line.GodownId, r.Id }, tx);
             if (inG[i] > bal)
                 throw new BusinessRuleException(
-                    $"Lot {lot.LotNo} has only {new WeightModel(bal)} in this godown; {new WeightModel(inG[i])} entered.");
+                    $"Lot {lot.LotNo} has only {new Weight(bal)} in this godown; {new Weight(inG[i])} entered.");
             // Cost is taken pro rata against everything ever received into the lot, across all
             // godowns, not just this one. For example, a lot received as 10,000,000 g with a value
             // of 2,500,000 that gives up 2,000,000 g carries 2,000,000 × 2,500,000 / 10,000,000 =

@@ -71,7 +71,7 @@ public static class PurchaseCalc
         var tharuguDeductionG = i.TharuguBasis switch
         {
             "PER_BAG" => checked(i.Bags * i.TharuguG),
-            "PER_QTL" => RoundKg((decimal)netAfterBagsG * i.TharuguG / 100000m),
+            "PER_QTL" => RoundKg((decimal)netAfterBagsG * i.TharuguG / Weight.GramsPerQuintal),
             _ => throw new BusinessRuleException("Choose how tharugu is deducted (per quintal or per bag).")
         };
 
@@ -100,5 +100,5 @@ public static class PurchaseCalc
     }
 
     /// <summary>Grams → whole kilograms (half away from zero), back to grams.</summary>
-    private static long RoundKg(decimal grams) => checked((long)Math.Round(grams / 1000m, 0, MidpointRounding.AwayFromZero) * 1000);
+    private static long RoundKg(decimal grams) => checked((long)Math.Round(grams / Weight.GramsPerKg, 0, MidpointRounding.AwayFromZero) * Weight.GramsPerKg);
 }

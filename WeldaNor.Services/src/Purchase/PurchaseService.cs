@@ -223,7 +223,7 @@ public class PurchaseService(
 
         // Gross: from the linked weighment (preferred) or from the typed kg.
         long grossG;
-        long? fromWeighment = null;
+        long? gateEntryId = null;
         string? vehicle = null;
         if (r.WeighmentId is { } wid)
         {
@@ -259,7 +259,7 @@ public class PurchaseService(
             // ignored. A weighment with no net yet reads as 0 through COALESCE, but the status
             // check above already requires COMPLETED.
             grossG = linked.wNet;
-            fromWeighment = linked.gateId;
+            gateEntryId = linked.gateId;
             vehicle = linked.veh;
         }
         else
@@ -307,7 +307,7 @@ public class PurchaseService(
             billDate,
             r.SupplierId,
             r.BrokerId,
-            gateEntryId = fromWeighment,
+            gateEntryId,
             r.WeighmentId,
             vehicle,
             r.GodownId,

@@ -21,9 +21,8 @@ public static class RemoteServices
         s.AddSingleton(client);
         s.AddSingleton<UserSession>();
 
-        foreach (var t in ServiceRegistration.RemoteServices)
+        foreach (var type in ServiceRegistration.RemoteServices)
         {
-            var type = t;
             // Each proxy is a singleton over the same client, so all services share one session
             // token.
             s.AddSingleton(type, _ => Create(type, client));

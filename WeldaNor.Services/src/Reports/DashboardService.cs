@@ -75,7 +75,7 @@ public class DashboardService
 
 		// Each stream returns zeros when the session lacks its permission, so today's card always
 		// exists and hidden figures read as zero.
-		async Task<(long n, long g, long p)> streams(string from, string to)
+		async Task<(long n, long g, long p)> purchases(string from, string to)
 		{
 			if (!canPurchase) return default;
 			return await c.QuerySingleAsync<(long, long, long)>(
@@ -109,7 +109,7 @@ public class DashboardService
 				new { b = branch, from, to });
 		}
 
-		var pur = await streams(t, t);
+		var pur = await purchases(t, t);
 		var sal = await sales(t, t);
 		var mil = await milling(t, t);
 		var today_ = new DashToday(
@@ -124,16 +124,16 @@ public class DashboardService
 		DashMonth? month = null;
 		if (canPurchase || canSales || canMilling)
 		{
-			var pur2 = await streams(from, t);
-			var sal2 = await sales(from, t);
-			var mil2 = await milling(from, t);
+			var purMonth = await purchases(from, t);
+			var salMonth = await sales(from, t);
+			var milMonth = await milling(from, t);
 			// Yield is rice out over paddy in, so 6,700,000 g from 10,000,000 g gives 67.00. It
 			// stays null when nothing was milled, which keeps "no milling" apart from 0%.
 			month = new DashMonth(
-				PurchaseQtl: Qtl(pur2.g), PurchaseAmount: Rs(pur2.p),
-				SalesQtl: Qtl(sal2.g), SalesAmount: Rs(sal2.p),
-				MilledQtl: Qtl(mil2.input),
-				OutturnPercent: mil2.input > 0 ? Math.Round(mil2.yield * 100m / mil2.input, 2) : null);
+				PurchaseQtl: Qtl(purMonth.g), PurchaseAmount: Rs(purMonth.p),
+				SalesQtl: Qtl(salMonth.g), SalesAmount: Rs(salMonth.p),
+				MilledQtl: Qtl(milMonth.input),
+				OutturnPercent: milMonth.input > 0 ? Math.Round(milMonth.yield * 100m / milMonth.input, 2) : null);
 		}
 
 		// ── Stock on hand, by kind — weight and bag count side by side ──

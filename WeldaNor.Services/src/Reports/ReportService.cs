@@ -297,27 +297,25 @@ public class ReportService
             Int("Bags", "bags", false), Qtl("Paddy qtl", "paddy"), Qtl("Rice due qtl", "due"), Qtl("Rice delivered qtl", "rice"), Qtl("Rice balance qtl", "bal", false) };
 
         var rows = new List<object?[]>();
-        long cumPaddy = 0; long cumRice = 0;
+        long cumDue = 0; long cumRice = 0;
         foreach (var m in raw)
         {
             long paddy = m.Kind == "Paddy in" ? m.QtyG : 0;
             // The rice due is the paddy received times the season outturn in basis points. For
             // example, 10,000,000 g (100 qtl) at 6700 bp gives 6,700,000 g (67 qtl). "Rice out"
             // rows have no paddy, so their due is zero.
-            var due = new Weight(paddy).Percent(new BasisPoints((int)season.Outturn));
-            long dueG = due.Grams;
+            long dueG = new Weight(paddy).Percent(new BasisPoints((int)season.Outturn)).Grams;
             long rice = m.Kind == "Rice out" ? m.QtyG : 0;
-            // cumPaddy adds up rice due, not paddy, so the balance column is rice still owed, in
-            // grams.
-            cumPaddy += dueG;
+            // cumDue adds up rice due, so the balance column is rice still owed, in grams.
+            cumDue += dueG;
             cumRice += rice;
-            rows.Add(new object?[] { m.D, m.No, m.Kind, m.Ts, m.Centre, m.Veh, (decimal)m.Bags, paddy / 100000m, dueG / 100000m, rice / 100000m, (cumPaddy - cumRice) / 100000m });
+            rows.Add(new object?[] { m.D, m.No, m.Kind, m.Ts, m.Centre, m.Veh, (decimal)m.Bags, paddy / 100000m, dueG / 100000m, rice / 100000m, (cumDue - cumRice) / 100000m });
         }
 
         var totals = TotalsOf(cols, rows);
         // The balance column is not totalled, so TotalsOf leaves this cell null. The closing
         // balance goes here instead. Index 10 depends on the order of the columns above.
-        if (totals != null) totals[10] = (cumPaddy - cumRice) / 100000m;
+        if (totals != null) totals[10] = (cumDue - cumRice) / 100000m;
         return new ReportResult($"{def.Title} — {season.Agency}, {season.SeasonName}",
             $"Outturn {new BasisPoints((int)season.Outturn)}", cols, rows, totals, []);
     }

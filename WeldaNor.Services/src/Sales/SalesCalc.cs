@@ -34,7 +34,7 @@ public static class SalesCalc
         var calc = new List<SalesLineCalc>(lines.Count);
         foreach ((long qtyG, long rateP, int bp) in lines)
         {
-            var taxable = new Money((long)Math.Round((decimal)qtyG * rateP / 100_000m, 0, MidpointRounding.AwayFromZero));
+            var taxable = new Money((long)Math.Round((decimal)qtyG * rateP / Weight.GramsPerQuintal, 0, MidpointRounding.AwayFromZero));
             if (interState)
             {
                 calc.Add(new SalesLineCalc(taxable.Paise, 0, 0, taxable.Percent(new BasisPoints(bp)).Paise));

@@ -162,9 +162,9 @@ WHERE l.invoice_id = @id ORDER BY l.line_no", new { id }, transaction: tx);
         SessionInfo s, long customerId, IReadOnlyList<SalesLineInput> lines)
     {
         await using SqliteConnection c = await db.OpenAsync();
-        (string? SellerState, string? Gstin) = await c.QuerySingleAsync<(string?, string?)>("SELECT state_code, gstin FROM companies WHERE id = @CompanyId", new { s.CompanyId });
+        (string? SellerState, string? SellerGstin) = await c.QuerySingleAsync<(string?, string?)>("SELECT state_code, gstin FROM companies WHERE id = @CompanyId", new { s.CompanyId });
         (string? BuyerState, string? BuyerGstin) = await c.QuerySingleOrDefaultAsync<(string?, string?)>("SELECT state_code, gstin FROM parties WHERE id = @customerId", new { customerId });
-        string? seller = SalesCalc.StateOf(SellerState, Gstin);
+        string? seller = SalesCalc.StateOf(SellerState, SellerGstin);
         // A buyer with no known state takes the seller's state, which makes the invoice
         // intra-state. An unknown customerId returns nulls here and is quoted the same way.
         string? buyerState = SalesCalc.StateOf(BuyerState, BuyerGstin) ?? seller;
@@ -403,7 +403,7 @@ VALUES (@b, @fyId, @no, @date, @CustomerId, @gstin, @pos, @inter, @gateEntryId, 
                 (string? Hsn, int BasisPoints, long QtyG, long RateP) n = numeric[i];
                 // Index i pairs the input line, its looked-up HSN and rate, and its computed
                 // amounts; the three lists must stay the same length and order.
-                SalesLineCalc rv = calc.Lines[i];
+                SalesLineCalc lineCalc = calc.Lines[i];
                 long lineId = await c.ExecuteScalarAsync<long>(
                     @"INSERT INTO sales_invoice_lines (invoice_id, line_no, item_id, variety_id, godown_id, hsn_code, bags, qty_g, rate_p, taxable_p, gst_rate_bp, cgst_p, sgst_p, igst_p)
 VALUES (@id, @lineNo, @ItemId, @VarietyId, @GodownId, @hsn, @Bags, @qtyG, @rateP, @TaxableP, @bp, @CgstP, @SgstP, @IgstP) RETURNING id",
@@ -418,11 +418,11 @@ VALUES (@id, @lineNo, @ItemId, @VarietyId, @GodownId, @hsn, @Bags, @qtyG, @rateP
                         l.Bags,
                         qtyG = n.QtyG,
                         rateP = n.RateP,
-                        TaxableP = rv.TaxableP,
+                        TaxableP = lineCalc.TaxableP,
                         bp = n.BasisPoints,
-                        CgstP = rv.CgstP,
-                        SgstP = rv.SgstP,
-                        IgstP = rv.IgstP,
+                        CgstP = lineCalc.CgstP,
+                        SgstP = lineCalc.SgstP,
+                        IgstP = lineCalc.IgstP,
                     }, transaction: tx);
                 // Draw the line's quantity off the stock lots, FIFO.
                 IReadOnlyList<(long BatchId, long G)> lots = await DocHelpers.IssueFifoAsync(c, tx, s.BranchId, fyId, date, l.GodownId,

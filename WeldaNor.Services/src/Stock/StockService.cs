@@ -133,8 +133,7 @@ public class StockService(
         await DocHelpers.CheckRefAsync(conn, tx, "items", r.ItemId, s, "Item");
         await DocHelpers.CheckRefAsync(conn, tx, "varieties", r.VarietyId, s, "Variety");
 
-        var w = Weight.FromKg(r.Kg);
-        var grams = w.Grams;
+        var grams = Weight.FromKg(r.Kg).Grams;
         var rateP = Money.FromRupees(r.RatePerQtl).Paise;
         // The value is derived from the stored grams and paise, not from the raw inputs. With a
         // quintal of 100 kg, 2,500 kg at ₹2,000 per quintal is 25 × 2,000 = ₹50,000.

@@ -117,7 +117,7 @@ public class CameraAdminService
             throw new BusinessRuleException("Camera name is required (e.g. Front, Back).");
         }
 
-        if (CameraUrls.Brands.All(b => b.Item1 != c.Brand))
+        if (CameraUrls.Brands.All(b => b.Code != c.Brand))
         {
             throw new BusinessRuleException("Select the camera brand.");
         }

@@ -7,7 +7,7 @@ using WeldaNor.Services.Infrastructure;
 
 namespace WeldaNor.Services.Weighing;
 
-/// <summary>Gate entry + weighment capture — manual weighbridge workflow (L.3, L.4.1).</summary>
+/// <summary>Gate entry + weighment capture — manual weighbridge workflow.</summary>
 public class GateWeighmentService(SqliteConnectionFactory db, NumberingService numbering, AuditService audit, ILicenseGuard license, IClock clock)
 {
     public const string GatePermission = "GATE.ENTRY";
@@ -180,11 +180,11 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
         if (g.Status is null && g.Purpose is null && g.FyId == 0) throw new BusinessRuleException("Gate entry not found.");
         if (g.Status != "OPEN") throw new BusinessRuleException("This vehicle has already gone out or the entry was cancelled.");
 
-        var weighment = await c.ExecuteScalarAsync<string?>(
+        var weighmentStatus = await c.ExecuteScalarAsync<string?>(
             "SELECT status FROM weighments WHERE gate_entry_id = @gateEntryId AND status <> 'CANCELLED'", new { gateEntryId }, tx);
         // OTHER (repair, sample) need no weighment; everything else must be weighed before gate-out.
-        if (g.Purpose != "OTHER" && weighment != "COMPLETED")
-            throw new BusinessRuleException(weighment == "FIRST_DONE"
+        if (g.Purpose != "OTHER" && weighmentStatus != "COMPLETED")
+            throw new BusinessRuleException(weighmentStatus == "FIRST_DONE"
                 ? "Second weighment is pending. Weigh the vehicle again before gate out."
                 : "This vehicle has not been weighed. Weigh it before gate out.");
 
@@ -291,11 +291,11 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
         var side = pendingSide ?? r.Side ?? throw new BusinessRuleException("Choose whether this is the gross (loaded) or tare (empty) weight.");
         // A request that names the pending side is accepted; one that names the other side is
         // rejected rather than silently switched.
-        if (pendingSide is not null && r.Side is { } s2 && s2 != side)
+        if (pendingSide is not null && r.Side is { } requestedSide && requestedSide != side)
             throw new BusinessRuleException($"The {side.ToString().ToLowerInvariant()} weight is the one still pending for this vehicle.");
 
         // Fixed-tare button (repeat vehicles): the vehicle master's standard tare, exactly.
-        long grams, readingId;
+        long grams, weighmentId;
         string mode;
         // A fixed tare skips the minimum and capacity checks below. It only works when gate-in
         // linked the vehicle to an active vehicle master row. It can also be the first side of the
@@ -314,8 +314,7 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
         {
             // A null weight is rejected for Auto and Manual; only PreTare may omit it.
             if (r.Kg is not { } kg) throw new BusinessRuleException("No weight to record.");
-            var captured = Weight.FromKg(kg);
-            grams = captured.Grams;
+            grams = Weight.FromKg(kg).Grams;
             mode = r.Mode == CaptureMode.Manual ? "MANUAL" : "AUTO";
             // Both limits are inclusive. A weight equal to min_weight_g or to the capacity is
             // accepted.
@@ -336,7 +335,7 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
             var sideCol = side == WeighSide.Gross ? "gross" : "tare";
             // The side column name comes only from the two literals above, never from input. The
             // pair starts as FIRST_DONE.
-            readingId = await c.ExecuteScalarAsync<long>($"""
+            weighmentId = await c.ExecuteScalarAsync<long>($"""
                 INSERT INTO weighments (branch_id, fy_id, slip_no, gate_entry_id, weighbridge_id, business_date, first_side,
                     {sideCol}_g, {sideCol}_at_utc, {sideCol}_mode, status, created_by, created_at_utc)
                 VALUES (@b, @fy, @slip, @GateEntryId, @WeighbridgeId, @date, @first, @grams, @now, @mode, 'FIRST_DONE', @user, @now) RETURNING id
@@ -369,7 +368,7 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
                 throw new BusinessRuleException("This weighment was changed by someone else. Please reload and try again.");
             // For the second capture, the reading and the audit attach to the existing weighment
             // id.
-            readingId = w.Id;
+            weighmentId = w.Id;
         }
 
         // Every capture, first or second, adds one reading row. Raw scale text is cut to its first
@@ -379,11 +378,11 @@ public class GateWeighmentService(SqliteConnectionFactory db, NumberingService n
             VALUES (@weighmentId, @side, @mode, @grams, @stable, @raw, @reason, @user, @now)
             """, new
         {
-            weighmentId = readingId, side = side.ToString().ToUpperInvariant(), mode, grams, stable = 1,
+            weighmentId, side = side.ToString().ToUpperInvariant(), mode, grams, stable = 1,
             raw = r.RawText is { Length: > 200 } raw ? raw[..200] : r.RawText, reason = Blank(r.Reason), user = s.UserId, now,
         }, tx);
 
-        await audit.WriteAsync(uow, s.UserId, "weighments", readingId, "CAPTURE_" + side.ToString().ToUpperInvariant(), null,
+        await audit.WriteAsync(uow, s.UserId, "weighments", weighmentId, "CAPTURE_" + side.ToString().ToUpperInvariant(), null,
             new { Kg = new Weight(grams).Kg, mode, r.WeighbridgeId }, r.Reason);
         await uow.CommitAsync();
         return (await GetVisitAsync(s, r.GateEntryId))!;

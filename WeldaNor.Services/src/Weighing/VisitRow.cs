@@ -1,11 +1,8 @@
-using WeldaNor.Data;
-
 namespace WeldaNor.Services.Weighing;
 
 /// <summary>
 /// Row shape for the "Inside" screen — one open gate visit with its weighment, derived from
-/// <c>gate_entry</c> LEFT JOIN <c>weighment</c>. The generic
-/// <see cref="Repository{T}.ListByAsync"/> materializer maps result-set column names to these
+/// <c>gate_entry</c> LEFT JOIN <c>weighment</c>. Dapper maps result-set column names to these
 /// properties — names must match the SELECT aliases exactly.
 /// </summary>
 /// <param name="GateEntryId">The open gate visit's id.</param>
