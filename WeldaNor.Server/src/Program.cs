@@ -174,7 +174,7 @@ static class ServiceSetup
         string exe = Environment.ProcessPath!;
         // The firewall port has to match the port Kestrel listens on. Without a config file it
         // falls back to 47600.
-        int port = AppConfig.TryLoad(paths)?.ServerPort ?? 47600;
+        int port = AppConfig.TryLoad(paths)?.ServerPort ?? HttpRpcTransport.DefaultPort;
 
         if (action == "install")
         {
