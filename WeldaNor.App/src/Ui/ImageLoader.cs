@@ -29,12 +29,12 @@ public static class ImageLoader
     }
 
     /// <summary>Decoded at once and frozen, so it can be used on any thread.</summary>
-    public static BitmapSource FromBytes(byte[] jpeg)
+    public static BitmapSource FromBytes(byte[] bytes)
     {
         var image = new BitmapImage();
         image.BeginInit();
         image.CacheOption = BitmapCacheOption.OnLoad;
-        image.StreamSource = new MemoryStream(jpeg);
+        image.StreamSource = new MemoryStream(bytes);
         image.EndInit();
         image.Freeze();
         return image;

@@ -55,9 +55,8 @@ public static class InvoicePrinter
             Background = Brushes.White,
         };
 
-        var (inv2, company2, session2) = (inv, company, session);
         var logoImage = await ImageLoader.LoadStoredAsync(company.LogoPath);
-        var sheet = Build(inv2, company2, session2, logoImage);
+        var sheet = Build(inv, company, session, logoImage);
         // Each side keeps a 38 px margin, so the sheet is 76 px narrower than the page. On A4
         // portrait that is 793.7 − 76 = 717.7 px.
         sheet.Width = pageWidth - 76; // print margins: 38 px each side
@@ -143,7 +142,7 @@ public static class InvoicePrinter
         var meta = new StackPanel();
         // A blank value drops the whole row, so missing vehicle or slip numbers leave no empty
         // label.
-        void M(string label, string? value)
+        void MetaRow(string label, string? value)
         {
             if (string.IsNullOrWhiteSpace(value)) return;
             var row = new Grid();
@@ -155,11 +154,11 @@ public static class InvoicePrinter
             row.Children.Add(v);
             meta.Children.Add(row);
         }
-        M("Invoice no", inv.InvoiceNo);
-        M("Date", Fmt.Date(inv.InvoiceDate));
-        M("Place of supply", inv.PlaceOfSupply);
-        M("Vehicle no", inv.VehicleNumber);
-        M("W/B slip", inv.SlipNo);
+        MetaRow("Invoice no", inv.InvoiceNo);
+        MetaRow("Date", Fmt.Date(inv.InvoiceDate));
+        MetaRow("Place of supply", inv.PlaceOfSupply);
+        MetaRow("Vehicle no", inv.VehicleNumber);
+        MetaRow("W/B slip", inv.SlipNo);
         Grid.SetColumn(meta, 1);
         parties.Children.Add(meta);
         sheet.Children.Add(parties);

@@ -113,7 +113,7 @@ public static class PurchaseBillPrinter
 
         // Identity block.
         var ids = new Grid();
-        // This row index is shared by Idx and Idc. Idx sets it before each pair of cells is
+        // This row index is shared by Row and Cell. Row sets it before each pair of cells is
         // placed.
         int r = 0;
         // The four columns are a fixed 64-unit label, a star value, another 64-unit label and
@@ -121,15 +121,15 @@ public static class PurchaseBillPrinter
         foreach (double w in new double[] { 64, 0, 64, 0 })
             ids.ColumnDefinitions.Add(new ColumnDefinition { Width =
                 w > 0 ? new GridLength(w) : new GridLength(1, GridUnitType.Star) });
-        void Idx(string l1, string v1, string l2, string? v2)
+        void Row(string l1, string v1, string l2, string? v2)
         {
             // The row count before the add is the new row's index, so each call appends one row.
             r = ids.RowDefinitions.Count;
             ids.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            Idc(0, l1, v1);
-            Idc(2, l2, v2);
+            Cell(0, l1, v1);
+            Cell(2, l2, v2);
         }
-        void Idc(int col, string label, string? value)
+        void Cell(int col, string label, string? value)
         {
             // A null value drops both its label and its value, leaving that half of the row blank.
             // The broker row relies on this to show only the left pair.
@@ -142,13 +142,13 @@ public static class PurchaseBillPrinter
             ids.Children.Add(l);
             ids.Children.Add(ctrl);
         }
-        Idx("Bill no", b.BillNo, "Date", Fmt.Date(b.BillDate));
-        Idx("Supplier", b.SupplierName + (b.SupplierVillage == null ? "" : ", " + b.SupplierVillage),
+        Row("Bill no", b.BillNo, "Date", Fmt.Date(b.BillDate));
+        Row("Supplier", b.SupplierName + (b.SupplierVillage == null ? "" : ", " + b.SupplierVillage),
             "Phone", b.SupplierPhone);
-        Idx("Vehicle", b.VehicleNumber, "W/B slip", b.SlipNo);
-        Idx("Item", b.ItemName + (b.VarietyName == null ? "" : " — " + b.VarietyName),
+        Row("Vehicle", b.VehicleNumber, "W/B slip", b.SlipNo);
+        Row("Item", b.ItemName + (b.VarietyName == null ? "" : " — " + b.VarietyName),
             "Bags", b.Bags.ToString(Inv));
-        if (b.BrokerName is not null) Idx("Broker", b.BrokerName, "", null);
+        if (b.BrokerName is not null) Row("Broker", b.BrokerName, "", null);
         panel.Children.Add(ids);
 
         // The weight waterfall: gross less bags, moisture, tharugu and other deductions gives net,
@@ -226,6 +226,6 @@ public static class PurchaseBillPrinter
         var dark = new SolidColorBrush(Color.FromRgb(17, 17, 17));
         return new TextBlock { Text = text, FontSize = size, FontWeight = w ?? FontWeights.Normal,
             Foreground = fg ?? dark, TextAlignment = align, TextWrapping = TextWrapping.Wrap,
-            FontFamily = new System.Windows.Media.FontFamily("""Segoe UI""") };
+            FontFamily = new System.Windows.Media.FontFamily("Segoe UI") };
     }
 }

@@ -286,12 +286,12 @@ public static class SlipPrinter
         root.Children.Add(grid);
 
         // Weights: label, weight, then time and mode.
-        var w = new Grid { Margin = new Thickness(0, 12, 0, 0) };
+        var weights = new Grid { Margin = new Thickness(0, 12, 0, 0) };
         // A zero here marks the star column that takes the time and mode.
-        foreach (var gap in new[] { 70.0, 120.0, 0 })
-        w.ColumnDefinitions.Add(new ColumnDefinition
+        foreach (var width in new[] { 70.0, 120.0, 0 })
+        weights.ColumnDefinitions.Add(new ColumnDefinition
         {
-            Width = gap > 0 ? new GridLength(gap)
+            Width = width > 0 ? new GridLength(width)
                                    : new GridLength(1, GridUnitType.Star)
         });
         // Rows follow the call order: Gross is row 0, Tare is row 1. Both use the default 12 pt.
@@ -302,7 +302,7 @@ public static class SlipPrinter
             BorderBrush = dark,
             BorderThickness = new Thickness(1),
             Padding = new Thickness(10, 6, 10, 6),
-            Child = w
+            Child = weights
         });
 
         var net = new Border
@@ -400,8 +400,8 @@ public static class SlipPrinter
 
         void Weight(string label, decimal? kg, string? atUtc, string? mode, bool big = false)
         {
-            int r = w.RowDefinitions.Count;
-            w.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            int r = weights.RowDefinitions.Count;
+            weights.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             double sz = big ? 15 : 12;
             TextBlock[] cells =
             [
@@ -411,14 +411,14 @@ public static class SlipPrinter
                     (mode switch { "MANUAL" => "  (manual)", "PRETARE" => "  (fixed tare)", _ => "" }),
                     9.5, fg: grey),
             ];
-            // The index is the column, so the three cells fill w's three columns in order.
+            // The index is the column, so the three cells fill the weights grid's three columns in order.
             foreach (var (cell, col) in cells.Select((c, i) => (c, i)))
             {
                 cell.Margin = new Thickness(0, 3, 0, 3);
                 cell.VerticalAlignment = VerticalAlignment.Center;
                 Grid.SetRow(cell, r);
                 Grid.SetColumn(cell, col);
-                w.Children.Add(cell);
+                weights.Children.Add(cell);
             }
         }
     }

@@ -6,22 +6,6 @@ using WeldaNor.Services.Core;
 using WeldaNor.Services.Infrastructure;
 using WeldaNor.Services.Remote;
 using Wpf.Ui.Controls;
-using WpfApp = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfDataGrid = System.Windows.Controls.DataGrid;
-using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
-using WpfImage = System.Windows.Controls.Image;
-using WpfOrientation = System.Windows.Controls.Orientation;
-using WpfPoint = System.Windows.Point;
-using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WpfTextBlock = System.Windows.Controls.TextBlock;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfThickness = System.Windows.Thickness;
-using WpfWindow = System.Windows.Window;
 
 namespace WeldaNor.App.Views;
 
@@ -146,7 +130,7 @@ public partial class FirstRunWindow : FluentWindow
         {
             DeploymentMode = Mode,
             ClientId = _existing?.ClientId ?? Guid.NewGuid().ToString("N"),
-            ServerPort = _existing?.ServerPort ?? 47600,
+            ServerPort = _existing?.ServerPort ?? HttpRpcTransport.DefaultPort,
         };
 
         if (Mode == DeploymentMode.Client)

@@ -369,17 +369,17 @@ public partial class AccountsPage : UserControl
         try
         {
             // An empty box means a zero opening. Text that is not a number is rejected.
-            var sign = AOpening.Text.Trim().Replace(",", "").Length == 0
+            var opening = AOpening.Text.Trim().Replace(",", "").Length == 0
                 ? 0m
                 : decimal.TryParse(AOpening.Text.Trim().Replace(",", ""), NumberStyles.Number, Inv, out var v)
                     ? v : throw new BusinessRuleException("Opening: enter a number.");
-            if (AOpeningCr.IsChecked == true) { sign = -sign; }
+            if (AOpeningCr.IsChecked == true) { opening = -opening; }
             // A new account starts from Id 0, active, kind BANK.
             var a = (_editingAccount ?? new AccountInfo(0, "", "BANK", null, null, null, null, 0m, true, 0L)) with
             {
                 Name = AName.Text,
                 Kind = AKind.SelectedValue as string ?? _editingAccount?.Kind ?? "BANK",
-                Opening = sign,
+                Opening = opening,
             };
             await _svc.SaveAccountAsync(_session, a);
             Notify.Success($"Account '{AName.Text.Trim()}' saved.", "Saved");

@@ -71,8 +71,7 @@ public partial class PurchasePage : UserControl
         AttachQuickAdd(EVariety, "varieties", () => Preset(("kind", "PADDY")));
         AttachQuickAdd(EGodown, "godowns");
 
-        bool canCreate = _session.Has("PURCHASE.CREATE");
-        SaveButton.IsEnabled = canCreate;
+        SaveButton.IsEnabled = _session.Has("PURCHASE.CREATE");
         // Loaded can fire again when the page is shown again. That reloads the masters and lists
         // and starts a fresh bill.
         Loaded += async (_, _) => await InitAsync();
@@ -128,7 +127,7 @@ public partial class PurchasePage : UserControl
         // entry on top (0 = not given)
         if (combo == EBroker || combo == EVariety)
         {
-            // Marked active so the IsActive filter on a later refresh cannot apply to it. NmId
+            // Marked active so the IsActive filter on a later refresh cannot apply to it. SelectedId
             // reads its 0 as not given.
             items.Insert(0, new LookupItem(0, "—", true));
         }
@@ -385,11 +384,11 @@ public partial class PurchasePage : UserControl
             Id: _editing?.Id ?? 0,
             RowVersion: _editing?.RowVersion ?? 0,
             WeighmentId: _editing?.WeighmentId ?? _weighment?.WeighmentId,
-            SupplierId: NmId(ESupplier) ?? 0,
-            BrokerId: NmId(EBroker),
-            GodownId: NmId(EGodown) ?? 0,
-            ItemId: NmId(EItem) ?? 0,
-            VarietyId: NmId(EVariety),
+            SupplierId: SelectedId(ESupplier) ?? 0,
+            BrokerId: SelectedId(EBroker),
+            GodownId: SelectedId(EGodown) ?? 0,
+            ItemId: SelectedId(EItem) ?? 0,
+            VarietyId: SelectedId(EVariety),
             Bags: bagsValue,
             GrossKg: Dec(EGross, "Weight"),
             BagTareKg: Dec(EBagTare, "Empty bag weight"),
@@ -430,7 +429,7 @@ public partial class PurchasePage : UserControl
         return v;
     }
 
-    internal static long? NmId(ComboBox c)
+    internal static long? SelectedId(ComboBox c)
         => c.SelectedValue is long id && id > 0 ? id : null;
 
     /// <summary>Live preview of the full deduction breakdown.</summary>

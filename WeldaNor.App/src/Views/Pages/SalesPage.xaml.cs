@@ -155,7 +155,7 @@ public partial class SalesPage
         }
         // Focus is deferred to Input priority so it lands after the form has been reset. With a
         // known party the cursor goes to Rate, otherwise to Customer.
-        _ = Dispatcher.BeginInvoke((Func<bool>)(() => (d?.PartyId != null ? (System.Windows.UIElement)ERate : ECustomer).Focus()),
+        _ = Dispatcher.BeginInvoke(() => (d?.PartyId != null ? (System.Windows.UIElement)ERate : ECustomer).Focus(),
             System.Windows.Threading.DispatcherPriority.Input);
     }
 

@@ -181,7 +181,7 @@ public partial class UsersPage : UserControl
         RError.Text = "";
         // Role id 1 is the locked Administrator role. Every box is shown checked and disabled, and
         // saving is turned off.
-        var locked = r.Id == 1;
+        var locked = r.Id == UserAdminService.AdministratorRoleId;
         RoleEditorTitle.Text = r.Id == 0 ? "New role" : $"Role — {r.Name}";
         RoleNote.Text = locked
             ? "The Administrator role always has every permission and cannot be changed."

@@ -498,9 +498,9 @@ public partial class WeighbridgePage : UserControl
     {
         var v = _selected;
         if (v is null || WeighbridgeBox.SelectedItem is not WeighbridgeInfo wb) return;
-        var age = v.VehicleFixedTareAtUtc;
+        var fixedTareAtUtc = v.VehicleFixedTareAtUtc;
         // A fixed tare older than a week: confirm before using it.
-        if (age is not null && DateTime.TryParse(age, System.Globalization.CultureInfo.InvariantCulture,
+        if (fixedTareAtUtc is not null && DateTime.TryParse(fixedTareAtUtc, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.RoundtripKind, out var at) && (DateTime.UtcNow - at).TotalDays > 7)
         {
             if (!await Notify.ConfirmAsync("Fixed tare is old",
