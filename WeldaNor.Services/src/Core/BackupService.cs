@@ -5,12 +5,12 @@ using WeldaNor.Services.Infrastructure;
 
 namespace WeldaNor.Services.Core;
 
-/// <summary>Outcome of a backup attempt (safe to log/show; §TF).</summary>
+/// <summary>Outcome of a backup attempt (safe to log/show).</summary>
 public sealed record BackupResult(bool Success, string? FilePath, string Message);
 
 /// <summary>
 /// SQLite Online Backup of the live database to a standalone file in the
-/// configured folder, then verifies it (PRD §13.11). Uses Microsoft.Data.
+/// configured folder, then verifies it. Uses Microsoft.Data.
 /// Sqlite's native BackupDatabase (NOT a file copy) so it is consistent
 /// under concurrent use and in WAL. Keeps the last 30 (oldest removed);
 /// I/O and database failures are reported as a result.
@@ -49,7 +49,7 @@ public class BackupService
                 source.BackupDatabase(dest);   // synchronous native copy, done after await
             }
 
-            // §13.11 verify: open read-only, integrity_check, then close
+            // Verify: open read-only, integrity_check, then close
             await using (var v = new SqliteConnection(
                 new SqliteConnectionStringBuilder
                 { DataSource = file, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString()))

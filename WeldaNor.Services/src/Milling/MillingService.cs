@@ -120,7 +120,7 @@ public class MillingService
         // Passing editingId leaves that milling batch's own movements out, so while it is being
         // edited its draw counts as free again.
         await using var conn = await _db.OpenAsync();
-        // Depletion (Doc 04 §8): a lot can only give up what it has, and only paddy lots
+        // Depletion: a lot can only give up what it has, and only paddy lots
         // can be milled — the category comes off the item it is.
         var rows = await conn.QueryAsync<(long BatchId, string BatchNo, long GodownId, string GodownName,
             long ItemId, string ItemName, long? VarietyId, string? VarietyName, long Bags, long Balance)>(
@@ -324,7 +324,7 @@ public class MillingService
         }
         else
         {
-            // Edit = cancel-and-rebuild (Doc 03 §5.6): reverse the old
+            // Edit = cancel-and-rebuild: reverse the old
             // postings, rewrite the header and the lines, then post again.
             var cur = await c.QuerySingleOrDefaultAsync<(string Status, long FyId, string BatchNo, string Date, long RowVersion, long BranchId)>(
                 "SELECT status, fy_id, batch_no, batch_date, row_version, branch_id FROM milling_batches WHERE id = @Id",

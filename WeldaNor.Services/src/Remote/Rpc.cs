@@ -18,7 +18,7 @@ using WeldaNor.Services.Security;
 
 namespace WeldaNor.Services.Remote;
 
-// The wire format is JSON (spec section 8.2): small, readable in a traffic capture, and unlike
+// The wire format is JSON: small, readable in a traffic capture, and unlike
 // a .NET-specific binary format impossible to deserialize gadget chains from. The dynamic
 // values (a service's return type is only known at run time) are carried as a one-member
 // object whose name tags the kind, e.g. { "l": 5 }, so the caller knows exactly what to reconstruct.
@@ -163,7 +163,7 @@ public static class RpcJson
     }
 }
 
-// AES-256-GCM with the pairing code as the shared secret (spec section 15.1; "Option A").
+// AES-256-GCM with the pairing code as the shared secret.
 // Every message carries a fresh 96-bit nonce and a 128-bit tag; a wrong code fails the tag
 // check, which is how the code works as the key per company server.
 public sealed class RpcCrypto
@@ -226,7 +226,7 @@ public sealed class RpcCrypto
 /// <summary>
 /// One entry per logged-in client (token -> user). The value is the <b>licence PC slot</b>:
 /// login is refused once every slot is in use by a different client, which is how the "number of
-/// client PCs" licence term (spec section 14.2) is enforced. Sessions time out after a while
+/// client PCs" licence term is enforced. Sessions time out after a while
 /// idle, so a crashed client does not hold a slot forever.
 /// </summary>
 public sealed class SessionStore
@@ -302,7 +302,7 @@ public sealed class SessionStore
 /// <summary>
 /// Server side. Maps (service name, method) onto the registered services by reflection - so
 /// adding a method to a service needs no change here - and runs it as the caller's user. A
-/// sanctioned user may do everything their local install may do (spec section 15.3); the only
+/// sanctioned user may do everything their local install may do; the only
 /// things refused are the ones that make no sense over a LAN.
 /// </summary>
 public sealed class RpcDispatcher
